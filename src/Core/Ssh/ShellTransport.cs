@@ -1,0 +1,270 @@
+using System.IO;
+using System.Globalization;
+using System.Text;
+using System.Text.RegularExpressions;
+using Renci.SshNet;
+
+namespace TermitMc.Core.Ssh;
+
+/// <summary>
+/// SSH-фоллбэк на чистых shell-ах: SshClient.CreateCommand для
+/// shell-вызовов (ls/mkdir/rm/mv/cat). Срабатывает, когда
+/// sftp-subsystem не активна (нулл после PERMISSION_DENIED, IP-фильтр,
+/// sshd без sftp-сервера и т.п.).
+/// </summary>
+internal sealed partial class ShellTransport : IRemoteTransport
+{
+    private readonly SshClient _client;
+    public ShellTransport(SshClient client) { _client = client; }
+
+    public Task<List<FileEntry>> ListDirectoryAsync(string remotePath, CancellationToken ct = default) =>
+        Task.Run(() =>
+        {
+            // Every path passes through QuotePath, so spaces and shell metacharacters reach ls as
+            // a single argument.
+            var quoted = QuotePath(remotePath);
+            var list = new List<FileEntry>();
+            // Парсим обязательные поля вывода ls и берём всё остальное как имя.
+            var output = Exec($"ls -la {quoted}", ct);
+            // An empty output means an empty or unreadable listing; errors with stderr have
+            // already thrown inside Exec.
+            if (string.IsNullOrWhiteSpace(output)) return list;
+
+            foreach (var raw in output.Split('\n'))
+            {
+                var line = raw.TrimEnd('\r');
+                if (string.IsNullOrWhiteSpace(line)) continue;
+                // Skips ls's "total N" block-count header, which is not an entry.
+                if (line.StartsWith("total ")) continue;
+
+                var m = LsLineRegex().Match(line);
+                // Lines with fewer than the eight fields are skipped; for device files the size
+                // field is "major, minor", and the regex may still match with shifted fields.
+                if (!m.Success) continue;
+
+                var perms = m.Groups[1].Value;
+                // size — если не парсится, ставим 0.
+                var sizeStr = m.Groups[2].Value;
+                var raw2 = m.Groups[3].Value;
+
+                if (raw2 is "." or "..") continue;
+
+                // "name -> target" для symlinks: отрезаем совсем.
+                if (raw2.Contains(" -> ")) raw2 = raw2[..raw2.IndexOf(" -> ", StringComparison.Ordinal)];
+
+                var isDir = perms.Length > 0 && perms[0] == 'd';
+                long.TryParse(sizeStr, NumberStyles.None, CultureInfo.InvariantCulture, out var size);
+                // Directory sizes from ls are block sizes, not content sizes, so they are forced
+                // to 0 to match the SFTP transport.
+                if (isDir) size = 0;
+
+                var dir = remotePath.TrimEnd('/');
+                // Trimming the trailing slash means the root "/" becomes an empty string, which
+                // avoids paths like "//etc".
+                var full = dir.Length == 0 ? "/" + raw2 : dir + "/" + raw2;
+
+                // ls text output gives no reliable timestamp, so Modified is always
+                // DateTime.MinValue.
+                list.Add(new FileEntry(raw2, full, isDir, size, DateTime.MinValue, perms));
+            }
+            return list;
+        }, ct);
+
+    public Task MakeDirectoryAsync(string remotePath, CancellationToken ct = default) =>
+        Task.Run(() => Exec($"mkdir -p -- {QuotePath(remotePath)}", ct), ct);
+
+    public Task DeleteAsync(string remotePath, bool recursive, CancellationToken ct = default) =>
+        Task.Run(() =>
+        {
+            var quoted = QuotePath(remotePath);
+            // -f is passed even without recursion, so a missing path succeeds silently; a
+            // non-empty directory fails because -r is absent.
+            var flag = recursive ? "-rf" : "-f";
+            Exec($"rm {flag} -- {quoted}", ct);
+        }, ct);
+
+    public Task RenameAsync(string fromPath, string toPath, CancellationToken ct = default) =>
+        Task.Run(() =>
+        {
+            var qf = QuotePath(fromPath);
+            var qt = QuotePath(toPath);
+            Exec($"mv -- {qf} {qt}", ct);
+        }, ct);
+
+    public Task<bool> ExistsAsync(string remotePath, CancellationToken ct = default) =>
+        Task.Run(() =>
+        {
+            try
+            {
+                var q = QuotePath(remotePath);
+                // Returns Y or N with exit code 0 either way, so Exec never throws merely because
+                // the path is missing.
+                var r = Exec($"[ -e {q} ] && echo Y || echo N", ct);
+                return r.Trim() == "Y";
+            }
+            catch { return false; }
+        }, ct);
+
+    public Task<FileEntry?> GetInfoAsync(string remotePath, CancellationToken ct = default) =>
+        Task.Run(() =>
+        {
+            try
+            {
+                var q = QuotePath(remotePath);
+                var r = Exec($"ls -ld {q}", ct);
+                if (string.IsNullOrWhiteSpace(r)) return null;
+                // Trim drops the trailing newline, because the regex's "$" must match at the end
+                // of the name.
+                var m = LsLineRegex().Match(r.Trim());
+                if (!m.Success) return null;
+                var perms = m.Groups[1].Value;
+                var sizeStr = m.Groups[2].Value;
+                var name = m.Groups[3].Value;
+                if (name.Contains(" -> ")) name = name[..name.IndexOf(" -> ", StringComparison.Ordinal)];
+                var isDir = perms.Length > 0 && perms[0] == 'd';
+                long.TryParse(sizeStr, NumberStyles.None, CultureInfo.InvariantCulture, out var size);
+                if (isDir) size = 0;
+                // Keeps the caller's remotePath; the name is exactly what ls -ld printed, which
+                // may be the full path.
+                return new FileEntry(name, remotePath, isDir, size, DateTime.MinValue, perms);
+            }
+            catch { return null; }
+        }, ct);
+
+    public Task DownloadFileAsync(string remotePath, string localPath, CancellationToken ct = default,
+        Action<long, long>? progress = null) =>
+        Task.Run(() =>
+        {
+            ct.ThrowIfCancellationRequested();
+            var quoted = QuotePath(remotePath);
+            // Создаём файл ДО этого — любой Exception затем только обрывает
+            // запись (0-байтный файл останется, а не пропадёт).
+            File.Create(localPath).Dispose();
+            using var cmd = _client.CreateCommand($"cat {quoted}");
+            // Five minutes for the whole file, compared with 30 seconds in Exec, because the
+            // entire content arrives in one call.
+            cmd.CommandTimeout = TimeSpan.FromMinutes(5);
+            var result = cmd.Execute();
+            if (cmd.ExitStatus != 0)
+            {
+                var err = cmd.Error?.TrimEnd() ?? "";
+                throw new InvalidOperationException(string.IsNullOrEmpty(err) ? $"cat: код выхода {cmd.ExitStatus}" : err);
+            }
+            // Output comes back as a string and is re-encoded as UTF-8, so binary files or
+            // non-UTF-8 text do not round-trip byte for byte.
+            var data = Encoding.UTF8.GetBytes(result ?? "");
+            File.WriteAllBytes(localPath, data);
+            // Only one progress call, after the whole transfer, because nothing is known while cat
+            // is running.
+            progress?.Invoke(data.Length, data.Length);
+        }, ct);
+
+    /// <summary>
+    /// cat-shell stdout-ом — опосредованный API без Seek. Обёртка
+    /// CommandOutputStream выполняет EndExecute + Dispose при освобождении.
+    /// </summary>
+    public Stream OpenRead(string remotePath)
+    {
+        var cmd = _client.CreateCommand($"cat {QuotePath(remotePath)}");
+        // One hour, because the stream can stay open during a long read.
+        cmd.CommandTimeout = TimeSpan.FromHours(1);
+        var ar = cmd.BeginExecute();
+        // The stream's constructor reads all of stdout into memory before returning.
+        return new CommandOutputStream(cmd, ar);
+    }
+
+    /// <summary>
+    /// cat &gt; path через stdin-pipe команды.
+    /// </summary>
+    public Stream OpenWrite(string remotePath)
+    {
+        var cmd = _client.CreateCommand($"cat > {QuotePath(remotePath)}");
+        cmd.CommandTimeout = TimeSpan.FromHours(1);
+        var ar = cmd.BeginExecute();
+        // Bytes written into this stream become cat's stdin; the remote file is complete only once
+        // the stream is closed.
+        var inStream = cmd.CreateInputStream();
+        return new CommandInputStream(cmd, ar, inStream);
+    }
+
+    // ---------------------------------------------------------------
+    // helpers
+
+    private string Exec(string commandLine, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        using var cmd = _client.CreateCommand(commandLine);
+        // Thirty seconds suits short commands like ls, mkdir, rm and mv; it is not meant for file
+        // transfers.
+        cmd.CommandTimeout = TimeSpan.FromSeconds(30);
+        var output = cmd.Execute();
+        // A non-zero exit with empty stderr is not treated as an error, and the output is returned
+        // as is.
+        if (cmd.ExitStatus != 0 && !string.IsNullOrWhiteSpace(cmd.Error))
+        {
+            // Некоторые "soft" ошибки (рm без -f → "No such file") — давим, пусть делает вызывающий.
+            var err = cmd.Error.TrimEnd();
+            // Only "No such file" coming from an rm command is swallowed; the same text from any
+            // other command still throws.
+            if (!err.Contains("No such file") || !commandLine.Contains("rm "))
+                throw new InvalidOperationException(err);
+        }
+        return output ?? "";
+    }
+
+    private static string QuotePath(string path)
+    {
+        // ' в POSIX-пути — 'quote dance': 'a'\''b' (a' stays one token).
+        return "'" + path.Replace("'", "'\\''") + "'";
+    }
+
+    /// <summary>
+    /// Формат GNU-ls: <c>-rw------- 1 user grp   1234 Jun 20 15:36 file name</c>.
+    /// Даём 8 обязательных полей + остаток как имя.
+    /// </summary>
+    [GeneratedRegex(@"^(\S+)\s+\d+\s+\S+\s+\S+\s+(\d+)\s+\S+\s+\S+\s+\S+\s+(.+)$")]
+    private static partial Regex LsLineRegex();
+}
+
+/// <summary>
+/// Буферизует весь stdout команды в памяти; при освобождении завершает
+/// команду (EndExecute) и освобождает её.
+/// </summary>
+internal sealed class CommandOutputStream : MemoryStream
+{
+    private readonly SshCommand _cmd;
+    private readonly IAsyncResult _asyncResult;
+    private bool _finished;
+
+    public CommandOutputStream(SshCommand cmd, IAsyncResult asyncResult)
+    {
+        _cmd = cmd;
+        _asyncResult = asyncResult;
+        // Reads until EOF, so construction blocks until the remote command finishes writing.
+        CopyFrom(cmd.OutputStream);
+    }
+
+    private void CopyFrom(Stream source)
+    {
+        var tmp = new byte[256 * 1024];
+        int n;
+        while ((n = source.Read(tmp, 0, tmp.Length)) > 0)
+            Write(tmp, 0, n);
+        // Rewinds so the caller reads from the first byte.
+        Position = 0;
+    }
+
+    protected override void Dispose(bool disposing)
+    {
+        // The _finished flag makes repeated Dispose calls safe, so EndExecute runs only once.
+        if (disposing && !_finished)
+        {
+            _finished = true;
+            // Errors from EndExecute, such as a non-zero exit or a timeout, are swallowed, because
+            // the data has already been buffered.
+            try { _cmd.EndExecute(_asyncResult); } catch { }
+            _cmd.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+}

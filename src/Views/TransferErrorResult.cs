@@ -1,0 +1,4 @@
+namespace TermitMc.Views;
+
+/// <summary>What to do after a file transfer error.</summary>
+public enum TransferErrorResult { Skip, SkipAll, Cancel }
