@@ -268,3 +268,48 @@ internal sealed class CommandOutputStream : MemoryStream
         base.Dispose(disposing);
     }
 }
+
+/// <summary>
+/// Пишет байты в stdin команды (cat &gt; path); при освобождении закрывает
+/// stdin (EOF), завершает команду (EndExecute) и освобождает её.
+/// </summary>
+internal sealed class CommandInputStream : Stream
+{
+    private readonly SshCommand _cmd;
+    private readonly IAsyncResult _asyncResult;
+    private readonly Stream _input;
+    private bool _finished;
+
+    public CommandInputStream(SshCommand cmd, IAsyncResult asyncResult, Stream input)
+    {
+        _cmd = cmd;
+        _asyncResult = asyncResult;
+        _input = input;
+    }
+
+    public override bool CanRead => false;
+    public override bool CanSeek => false;
+    public override bool CanWrite => !_finished;
+    public override long Length => throw new NotSupportedException();
+    public override long Position { get => throw new NotSupportedException(); set => throw new NotSupportedException(); }
+
+    public override void Write(byte[] buffer, int offset, int count) => _input.Write(buffer, offset, count);
+    public override void Flush() => _input.Flush();
+    public override int Read(byte[] buffer, int offset, int count) => throw new NotSupportedException();
+    public override long Seek(long offset, SeekOrigin origin) => throw new NotSupportedException();
+    public override void SetLength(long value) => throw new NotSupportedException();
+
+    protected override void Dispose(bool disposing)
+    {
+        // As in CommandOutputStream, the command is ended only once; closing stdin first is what
+        // lets cat finish writing the file.
+        if (disposing && !_finished)
+        {
+            _finished = true;
+            try { _input.Dispose(); } catch { }
+            try { _cmd.EndExecute(_asyncResult); } catch { }
+            _cmd.Dispose();
+        }
+        base.Dispose(disposing);
+    }
+}

@@ -187,37 +187,40 @@ namespace TermitMc.Core.Ssh
         }
         private void ScheduleSudoElevationAsync()
         {
-            try
-            {
-                using var cmd = _client.CreateCommand(
-                    "echo '" + _password.Replace("'", "'\\''") + "' | sudo -S -v");
-                cmd.CommandTimeout = TimeSpan.FromSeconds(10);
-                cmd.Execute();
-                // IsRootShellActive is set only on a zero exit. Any failure reports an error and
-                // keeps the user shell, but still sets up cwd tracking.
-                if (cmd.ExitStatus != 0)
-                {
-                    ErrorOccurred?.Invoke("sudo: неверный пароль или нет прав.");
-                    ScheduleCwdInjection();
-                    return;
-                }
-                IsRootShellActive = true;
-            }
-            catch (Exception ex)
-            {
-                ErrorOccurred?.Invoke("Ошибка sudo: " + ex.Message);
-                ScheduleCwdInjection();
-                return;
-            }
-
-            // The root shell is entered by typing into the interactive stream, after a pause for
-            // the prompt. Cwd injection follows, after a further pause, so it lands in the root
-            // shell.
+            // The whole elevation runs in the background, so that a refusal reported below reaches
+            // the ErrorOccurred subscribers, who attach only after the constructor returns.
             _ = Task.Run(async () =>
             {
                 try
                 {
                     await Task.Delay(900);
+                    if (_disposed || !IsConnected) return;
+                    using var cmd = _client.CreateCommand(
+                        "echo '" + _password.Replace("'", "'\\''") + "' | sudo -S -v");
+                    cmd.CommandTimeout = TimeSpan.FromSeconds(10);
+                    cmd.Execute();
+                    // IsRootShellActive is set only on a zero exit. Any failure reports an error and
+                    // keeps the user shell, but still sets up cwd tracking.
+                    if (cmd.ExitStatus != 0)
+                    {
+                        ErrorOccurred?.Invoke("sudo: неверный пароль или нет прав.");
+                        ScheduleCwdInjection();
+                        return;
+                    }
+                    IsRootShellActive = true;
+                }
+                catch (Exception ex)
+                {
+                    ErrorOccurred?.Invoke("Ошибка sudo: " + ex.Message);
+                    if (!_disposed) ScheduleCwdInjection();
+                    return;
+                }
+
+                // The root shell is entered by typing into the interactive stream, after the pause
+                // for the prompt above. Cwd injection follows, after a further pause, so it lands in
+                // the root shell.
+                try
+                {
                     if (_disposed || !IsConnected) return;
                     Write(Encoding.UTF8.GetBytes(" sudo -i\n"));
                     await Task.Delay(1500);
@@ -905,7 +908,7 @@ namespace TermitMc.Core.Ssh
                 return null;
             }, cancellationToken);
 
-        public Task<(string mode, string owner, string group)?> StatEntryAsync(
+        public Task<(string octal, string owner, string group)?> StatEntryAsync(
             string remotePath, CancellationToken cancellationToken = default) =>
             Task.Run<(string, string, string)?>(() =>
             {
@@ -986,12 +989,14 @@ namespace TermitMc.Core.Ssh
         {
             ct.ThrowIfCancellationRequested();
             // A directory is copied by creating it and then recursing through its children. A file
-            // is copied with DownloadFileAsync from src to dst on the same server.
+            // is streamed from src to dst on the same server through the transport.
             var info = transport.GetInfoAsync(src, ct).GetAwaiter().GetResult()
                 ?? throw new InvalidOperationException("Источник не найден: " + src);
             if (!info.IsDirectory)
             {
-                transport.DownloadFileAsync(src, dst, ct).GetAwaiter().GetResult();
+                using var input = transport.OpenRead(src);
+                using var output = transport.OpenWrite(dst);
+                input.CopyTo(output);
                 return;
             }
             transport.MakeDirectoryAsync(dst, ct).GetAwaiter().GetResult();
@@ -1494,6 +1499,7 @@ namespace TermitMc.Core.Ssh
                                 // file's directory is recreated in case it was missing.
                                 try
                                 {
+                                    ResetTransports();
                                     scp = GetScp();
                                     if (wantsProgress)
                                         scp.Uploading += uploadingHandler!;
@@ -1641,9 +1647,13 @@ namespace TermitMc.Core.Ssh
                 // Totals grow as files are reached, so the progress total rises during a directory
                 // download instead of being known in advance.
                 counter.Total += info?.Size ?? 0;
+                // The transport reports the bytes done so far in this file, so only the growth
+                // since its last report is added.
+                long fileDone = 0;
                 transport.DownloadFileAsync(remotePath, localPath, ct, (sent, _) =>
                 {
-                    counter.Sent += sent;
+                    counter.Sent += sent - fileDone;
+                    fileDone = sent;
                     progress?.Invoke(counter.Sent, counter.Total);
                 }).GetAwaiter().GetResult();
                 return;
