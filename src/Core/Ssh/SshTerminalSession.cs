@@ -1514,7 +1514,12 @@ namespace TermitMc.Core.Ssh
                                 }
                                 catch (Exception retryEx)
                                 {
+                                    // The next file goes through a fresh client too, not the one
+                                    // that the reset has just disposed.
                                     ResetTransports();
+                                    scp = GetScp();
+                                    if (wantsProgress)
+                                        scp.Uploading += uploadingHandler!;
                                     if (onFileFailed != null && !await onFileFailed(filePaths[i], "Повтор не удался: " + retryEx.Message).ConfigureAwait(false))
                                         break;
                                 }
@@ -1570,10 +1575,10 @@ namespace TermitMc.Core.Ssh
                     if (entries.Count == 0)
                         return entries;
                     var realDir = ResolveRemotePath(remoteDirectory).TrimEnd('/');
-                    // stat prints name, mode string, size and mtime separated by tabs. %n echoes
-                    // the full path given, so the key written below is that full path, not the
-                    // short name from ls.
-                    var statSb = new StringBuilder("stat -c '%n\\t%A\\t%s\\t%Y' --");
+                    // stat prints name, mode string, size and mtime separated by tabs (--printf,
+                    // since -c leaves "\\t" as it is). %n echoes the full path given, so the key
+                    // written below is that full path, not the short name from ls.
+                    var statSb = new StringBuilder("stat --printf '%n\\t%A\\t%s\\t%Y\\n' --");
                     foreach (var n in entries.Keys.ToList())
                     {
                         var full = (realDir.Length == 0 ? "" : realDir) + "/" + n;
