@@ -51,4 +51,6 @@ for _ in $(seq 50); do [ -f "$work/sshd.pid" ] && break; sleep 0.1; done
 export TERMIT_SSH_HOST=127.0.0.1 TERMIT_SSH_PORT=$port
 export TERMIT_SSH_USER=$user TERMIT_SSH_USER_NOSUDO=$user2 TERMIT_SSH_PASSWORD=$password
 
+# The app itself (WPF builds here, it does not run); its build installs the terminal's npm packages.
+dotnet build "$root/src/TermitMc.csproj" -nologo -v q
 dotnet test "$here/TermitMc.Tests/TermitMc.Tests.csproj" -nologo

@@ -42,7 +42,7 @@ public partial class FilePanelControl : WpfUserControl
     /// </summary>
     private int _sizeRecomputeSeq;
 
-    public Core.Ssh.IFileSource? Source => SourceBox.SelectedItem as Core.Ssh.IFileSource;
+    public IFileSource? Source => SourceBox.SelectedItem as IFileSource;
     public event Action? PanelActivated;
     public event Action? SortChanged;
     private Point _dragStart;
@@ -315,7 +315,7 @@ public partial class FilePanelControl : WpfUserControl
     }
 
     /// <summary>Источник без перезагрузки листинга — стартовая настройка панели до показа окна.</summary>
-    public void SetSourceSilently(Core.Ssh.IFileSource source)
+    public void SetSourceSilently(IFileSource source)
     {
         SourceBox.SelectionChanged -= OnSourceChanged;
         SourceBox.SelectedItem = source;
@@ -324,7 +324,7 @@ public partial class FilePanelControl : WpfUserControl
     }
 
     /// <summary>Выбрать другой источник панели и перейти в указанный каталог (select-or-switch).</summary>
-    public async Task SelectSourceAndNavigateAsync(Core.Ssh.IFileSource source, string path)
+    public async Task SelectSourceAndNavigateAsync(IFileSource source, string path)
     {
         // The change handler is detached for the whole navigation so that setting the item does
         // not start a second navigation to InitialPath.
@@ -340,7 +340,7 @@ public partial class FilePanelControl : WpfUserControl
     /// локальный ПК, SFTP-сеансы, переключатели шелл/sudo по серверам.
     /// </summary>
     public async Task SetOptionsAndNavigateAsync(
-        System.Collections.Generic.IEnumerable<Core.Ssh.IFileSource> options,
+        System.Collections.Generic.IEnumerable<IFileSource> options,
         int preferredIndex, string path)
     {
         SourceBox.SelectionChanged -= OnSourceChanged;
@@ -364,7 +364,7 @@ public partial class FilePanelControl : WpfUserControl
     }
 
     /// <summary>Обновить список источников (локальный ПК, SFTP-сеансы), сохраняя выбор.</summary>
-    public void SetOptions(System.Collections.Generic.IEnumerable<Core.Ssh.IFileSource> options)
+    public void SetOptions(System.Collections.Generic.IEnumerable<IFileSource> options)
     {
         SourceBox.SelectionChanged -= OnSourceChanged;
         // The selection is kept by matching Title; if nothing matches, the first source is picked,
@@ -450,7 +450,7 @@ public partial class FilePanelControl : WpfUserControl
         RootBorder.BorderThickness = new Thickness(active ? 2 : 1);
     }
 
-    public async Task LoadInitialAsync(Core.Ssh.IFileSource source, string? startPath = null)
+    public async Task LoadInitialAsync(IFileSource source, string? startPath = null)
     {
         SetSourceSilently(source);
         await NavigateAsync(startPath ?? source.InitialPath);
@@ -593,7 +593,7 @@ public partial class FilePanelControl : WpfUserControl
         // Ignored before load and when the selection was cleared, for example when the source list
         // is replaced.
         if (!SourceBox.IsLoaded || Source is null) return;
-        if (e.AddedItems.Count > 0 && e.AddedItems[0] is Core.Ssh.IFileSource src)
+        if (e.AddedItems.Count > 0 && e.AddedItems[0] is IFileSource src)
         {
             RefreshFavorites();
             await NavigateAsync(src.InitialPath);
@@ -859,14 +859,14 @@ public partial class FilePanelControl : WpfUserControl
     // Режим подсчёта размера папок ("off" — выключен, "selected" — считать фоном).
     public string DirSizesMode { get; set; } = "off";
 
-    public static bool TryGetCachedDirSize(Core.Ssh.IFileSource src, string path, out long size) =>
+    public static bool TryGetCachedDirSize(IFileSource src, string path, out long size) =>
         DirSizeCache.TryGetValue(CacheKey(src, path), out size);
 
     /// <summary>
     /// Сбросить кэш размеров после операции над каталогом: сам каталог и все его потомки,
     /// плюс все предки по пути — их размер меняется вместе с этим.
     /// </summary>
-    public static void InvalidateDirSizeCache(Core.Ssh.IFileSource? src, string dirPath)
+    public static void InvalidateDirSizeCache(IFileSource? src, string dirPath)
     {
         // Removes the folder itself and every cached key below it. Both separators are checked
         // because local keys use "\" and remote keys use "/".
@@ -973,7 +973,7 @@ public partial class FilePanelControl : WpfUserControl
         if (pending.Count > 0) RunSizeJobs(pending, src, _navSeq);
     }
 
-    private void RunSizeJobs(List<EntryVm> targets, Core.Ssh.IFileSource? src, int seq)
+    private void RunSizeJobs(List<EntryVm> targets, IFileSource? src, int seq)
     {
         var keyed = targets.Select(e => (Entry: e, Key: CacheKey(src, e.Data.FullPath))).ToList();
         _ = Task.Run(async () =>
@@ -1001,7 +1001,7 @@ public partial class FilePanelControl : WpfUserControl
     }
 
     // Подсчёт размера одной папки: удалённой — на сервере, локальной — обходом дерева, через общий затвор.
-    private static async Task<long?> ComputeDirSizeAsync(Core.Ssh.IFileSource? src, string path)
+    private static async Task<long?> ComputeDirSizeAsync(IFileSource? src, string path)
     {
         // Every size computation, background or one-off, goes through this single-slot gate, so at
         // most one deep tree walk runs at a time.
@@ -1024,7 +1024,7 @@ public partial class FilePanelControl : WpfUserControl
     /// Размер ОДНОЙ папки, который нужен немедленно: из кэша либо подсчётом
     /// через общий <see cref="DirSizeGate"/>, чтобы не конкурировать с фоновым проходом.
     /// </summary>
-    public static async Task<long?> GetDirSizeCachedAsync(Core.Ssh.IFileSource? src, string path, bool force = false)
+    public static async Task<long?> GetDirSizeCachedAsync(IFileSource? src, string path, bool force = false)
     {
         var key = CacheKey(src, path);
         if (!force && DirSizeCache.TryGetValue(key, out var cached)) return cached;

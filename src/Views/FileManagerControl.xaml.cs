@@ -190,8 +190,8 @@ public partial class FileManagerControl : UserControl
             panel.CanPaste = () => (_clipItems is not null && _clipSource is not null) ||
                                    System.Windows.Clipboard.ContainsFileDropList();
         }
-        LeftPanel.SortChanged += () => PanelSortChanged?.Invoke(0, LeftPanel.GetSort().Key, LeftPanel.GetSort().Asc);
-        RightPanel.SortChanged += () => PanelSortChanged?.Invoke(1, RightPanel.GetSort().Key, RightPanel.GetSort().Asc);
+        LeftPanel.SortChanged += () => PanelSortChanged?.Invoke(0, LeftPanel.GetSort().Key, LeftPanel.GetSort().Ascending);
+        RightPanel.SortChanged += () => PanelSortChanged?.Invoke(1, RightPanel.GetSort().Key, RightPanel.GetSort().Ascending);
 
         // Первоначальная настройка панелей — выполняется ОДИН раз при первом показе
         // (вкладка может быть первой; ждать её активации нельзя — курсоры не двигались бы).

@@ -3,5 +3,5 @@ namespace TermitMc.Views
     /// <summary>
     /// None shows the dialog with no icon.
     /// </summary>
-    public enum ThemedIcon { None, Info, Warning, Error, Question }
+    public enum ThemedIcon { None, Info, Warning, Error, Question, Success }
 }

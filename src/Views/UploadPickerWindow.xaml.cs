@@ -122,11 +122,11 @@ namespace TermitMc.Views
             var files = selected.Count - folders;
             // Folder sizes are not walked; only directly selected files add to the byte total.
             var bytes = selected.Where(entry => !entry.IsDirectory).Sum(entry => entry.Size);
-            SummaryText.Text = $"Выбрано: {selected.Count}" +
-                               (folders > 0 ? $" ({folders} пап." : "") +
+            SummaryText.Text = $"Выбрано: {selected.Count} (" +
+                               (folders > 0 ? $"{folders} пап." : "") +
                                (folders > 0 && files > 0 ? ", " : "") +
                                (files > 0 ? $"{files} файл." : "") +
-                               (folders > 0 ? ")" : "") +
+                               ")" +
                                (files > 0 ? ", " + FormatSize(bytes) : "");
         }
 
