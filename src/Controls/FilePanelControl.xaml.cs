@@ -774,7 +774,9 @@ public partial class FilePanelControl : WpfUserControl
 
     private void ApplySort()
     {
-        IEnumerable<EntryVm> q = _entries;
+        // ".." stays on top whatever the sort: it is taken out and put back first.
+        var up = _entries.FirstOrDefault(IsUpEntry);
+        IEnumerable<EntryVm> q = _entries.Where(e => !IsUpEntry(e));
 
         // папки всегда сверху
         switch (_sortKey)
@@ -805,6 +807,7 @@ public partial class FilePanelControl : WpfUserControl
         }
 
         _entries = q.ToList();
+        if (up is not null) _entries.Insert(0, up);
     }
 
     private static readonly Dictionary<string, string> HeaderTitles = new()

@@ -233,7 +233,8 @@ public partial class EntryPropertiesWindow : Window
     {
         var errors = new List<string>();
         var session = ((SessionFileSource)_source).Session;
-        string octal = NormalizeOctal(Convert.ToString(OctalFromChecks(), 8));
+        // chmod takes 3 or 4 digits, so 044 stays "044" rather than the display form "44".
+        string octal = NormalizeOctal(Convert.ToString(OctalFromChecks(), 8)).PadLeft(3, '0');
         bool recursive = RecurseCheck.IsChecked == true;
         var owner = OwnerBox.Text.Trim();
         var group = GroupBox.Text.Trim();

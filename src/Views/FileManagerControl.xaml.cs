@@ -827,7 +827,8 @@ public partial class FileManagerControl : UserControl
                         if (SshTerminalSession.PreferTarUpload)
                         {
                             ShowTransferStatus("tar");
-                            (streamed, tarReason) = await session.TryDownloadDirectoryStreamAsync(item.Data.FullPath, localPath, ct, Outer);
+                            // The tar way makes the folder's own name under the path it is given.
+                            (streamed, tarReason) = await session.TryDownloadDirectoryStreamAsync(item.Data.FullPath, tempDir, ct, Outer);
                         }
                         if (!streamed)
                         {
@@ -1276,8 +1277,14 @@ public partial class FileManagerControl : UserControl
             reportTool?.Invoke("direct", null);
             if (move)
             {
-                if (await target.ExistsAsync(targetPath) && !await AskOverwriteAsync(target, targetPath, name, targetDirectory, item))
-                    return null;
+                // A move is a rename, so the source is gone afterwards; an existing target the user
+                // agreed to replace is deleted first, since File.Move and Directory.Move refuse it.
+                if (await target.ExistsAsync(targetPath))
+                {
+                    if (!await AskOverwriteAsync(target, targetPath, name, targetDirectory, item))
+                        return null;
+                    await target.DeleteAsync(targetPath, Directory.Exists(targetPath));
+                }
                 await source.RenameAsync(fullPath, targetPath);
             }
             else if (item.IsDirectory)
@@ -1303,8 +1310,6 @@ public partial class FileManagerControl : UserControl
                 await Task.Run(() => CopyLocalFile(fullPath, targetPath, ct,
                     sent => batchPerSent?.Invoke(sent)), ct);
             }
-            if (move)
-                await source.DeleteAsync(fullPath, item.IsDirectory);
             return "direct";
         }
 
@@ -1400,8 +1405,9 @@ public partial class FileManagerControl : UserControl
                 if (SshTerminalSession.PreferTarUpload)
                 {
                     reportTool?.Invoke("tar", null);
+                    // The tar way makes the folder's own name under the path it is given.
                     (streamed, tarReason) = await downloadSource.Session.TryDownloadDirectoryStreamAsync(
-                        fullPath, targetPath, ct, sent =>
+                        fullPath, targetDirectory, ct, sent =>
                         {
                             batchPerSent?.Invoke(sent);
                             ReportProgress("tar", sent, hint);
@@ -1552,14 +1558,14 @@ public partial class FileManagerControl : UserControl
         }
     }
 
-    private static void CopyLocalTree(string sourceDir, string targetDir, CancellationToken ct,
-        Action<long>? progress = null)
+    private static long CopyLocalTree(string sourceDir, string targetDir, CancellationToken ct,
+        Action<long>? progress = null, long done = 0)
     {
         ct.ThrowIfCancellationRequested();
         Directory.CreateDirectory(targetDir);
-        // The count spans all files in this folder, so the reported absolute value only grows
-        // while the folder is copied.
-        long cumulative = 0; // счёт во ВСЕХ файлах каталога — иначе прогресс откатывался бы на каждом файле
+        // The count spans all files of the whole tree (subfolders continue from done), so the
+        // reported absolute value only grows while the item is copied.
+        long cumulative = done; // счёт во ВСЕХ файлах дерева — иначе прогресс откатывался бы на каждом файле
         foreach (var file in Directory.EnumerateFiles(sourceDir))
         {
             ct.ThrowIfCancellationRequested();
@@ -1575,7 +1581,8 @@ public partial class FileManagerControl : UserControl
             if (progress != null) { cumulative += sz; progress?.Invoke(cumulative); }
         }
         foreach (var sub in Directory.EnumerateDirectories(sourceDir))
-            CopyLocalTree(sub, Path.Combine(targetDir, Path.GetFileName(sub)), ct, progress);
+            cumulative = CopyLocalTree(sub, Path.Combine(targetDir, Path.GetFileName(sub)), ct, progress, cumulative);
+        return cumulative;
     }
 
     /// <summary>Копия файла блоками по 1 МБ с отменой и счётом переданных байт; источник открывается без запрета чужой записи и удаления.</summary>
