@@ -52,5 +52,5 @@ export TERMIT_SSH_HOST=127.0.0.1 TERMIT_SSH_PORT=$port
 export TERMIT_SSH_USER=$user TERMIT_SSH_USER_NOSUDO=$user2 TERMIT_SSH_PASSWORD=$password
 
 # The app itself (WPF builds here, it does not run); its build installs the terminal's npm packages.
-dotnet build "$root/src/TermitMc.csproj" -nologo -v q
+dotnet build "$root/src/TermitMc.csproj" -nologo -v q -clp:ErrorsOnly
 dotnet test "$here/TermitMc.Tests/TermitMc.Tests.csproj" -nologo

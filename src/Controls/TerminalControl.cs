@@ -216,7 +216,8 @@ public sealed class TerminalControl : UserControl
                 try { _session?.Resize(_cols, _rows); } catch { }
                 break;
             case "cwd":
-                _session?.ReportCwd(m.GetProperty("path").GetString() ?? "");
+                var cwd = m.GetProperty("path").GetString() ?? "";
+                _session?.ReportCwd(cwd.StartsWith('~') ? _session.ResolveRemotePath(cwd) : cwd);
                 break;
             case "bell":
                 if (_settings.BellBehavior == "sound") System.Media.SystemSounds.Beep.Play();

@@ -91,7 +91,7 @@ public class FileTransferTests
     }
 
     [Fact]
-    public async Task UploadDirectory_FailedFileAsksTheHandler()
+    public async Task UploadDirectory_FailedFileAsksTheHandler_LinksAreReported()
     {
         var previous = SshTerminalSession.PreferTarUpload;
         SshTerminalSession.PreferTarUpload = false;
@@ -100,15 +100,19 @@ public class FileTransferTests
             using var session = TestServer.Connect();
             var dir = await TestServer.RemoteDirAsync(session);
             var local = MakeLocalTree();
+            File.CreateSymbolicLink(Path.Combine(local, "link.txt"), Path.Combine(local, "a.txt"));
+            var links = new List<string>();
             // A folder on the server where the file should go makes its copy fail, twice.
             foreach (var part in new[] { "/tree", "/tree/sub", "/tree/sub/b.txt" })
                 await session.MakeDirectoryAsync(dir + part);
             var asked = new List<string>();
 
             var skipped = await session.UploadDirectoryAsync(local, dir + "/tree",
-                onFileFailed: (path, _) => { asked.Add(path); return Task.FromResult(true); });
+                onFileFailed: (path, _) => { asked.Add(path); return Task.FromResult(true); },
+                onLinkSkipped: (path, _) => { links.Add(path); return Task.FromResult(true); });
 
-            Assert.Equal(new[] { "sub/b.txt" }, skipped);
+            Assert.Equal(new[] { "link.txt", "sub/b.txt" }, skipped.Order());
+            Assert.Equal(new[] { "link.txt" }, links);
             Assert.Equal(new[] { "sub/b.txt", "sub/b.txt" }, asked);
             await AssertRemoteTreeAsync(session, dir + "/tree");
         }

@@ -30,6 +30,20 @@ public class SessionTests
     }
 
     [Fact]
+    public void ReportedFolder_IsTheBaseOfRelativePaths()
+    {
+        using var session = TestServer.Connect();
+        Assert.False(session.HasCwdReport);
+        Assert.Equal(session.HomeDirectory + "/x", session.ResolveRemotePath("x"));
+
+        session.ReportCwd("/var/tmp");
+        Assert.True(session.HasCwdReport);
+        Assert.Equal("/var/tmp/x", session.ResolveRemotePath("x"));
+        Assert.Equal(session.HomeDirectory + "/y", session.ResolveRemotePath("~/y"));
+        Assert.Equal("/etc", session.ResolveRemotePath("/etc"));
+    }
+
+    [Fact]
     public void WrongPassword_FailsToConnect()
     {
         Assert.Throws<SshAuthenticationException>(() =>
