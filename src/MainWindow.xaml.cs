@@ -310,7 +310,8 @@ public partial class MainWindow : Window
     private static StackPanel BuildTabHeader(string title, Action onClose)
     {
         var header = new StackPanel { Orientation = Orientation.Horizontal };
-        header.Children.Add(new TextBlock { Text = title, VerticalAlignment = VerticalAlignment.Center });
+        // Tab headers keep the system look, so their text keeps the system colour too.
+        header.Children.Add(new TextBlock { Text = title, VerticalAlignment = VerticalAlignment.Center, Foreground = SystemColors.ControlTextBrush });
         var close = new Button
         {
             Content = "✕",

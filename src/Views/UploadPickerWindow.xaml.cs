@@ -196,19 +196,7 @@ namespace TermitMc.Views
             DialogResult = true;
         }
 
-        private static string FormatSize(long bytes)
-        {
-            string[] units = ["Б", "КБ", "МБ", "ГБ", "ТБ"];
-            double d = bytes;
-            int i = 0;
-            // Stops at the last unit, so huge sizes stay in ТБ, e.g. 1536 bytes gives 1.5 КБ and
-            // 500 bytes gives 500 Б.
-            while (d >= 1024 && i < units.Length - 1)
-            {
-                d /= 1024;
-                i++;
-            }
-            return $"{d:0.#} {units[i]}";
-        }
+        // The same format as the file panels' size column.
+        private static string FormatSize(long bytes) => Controls.EntryVm.FormatSize(bytes);
     }
 }
