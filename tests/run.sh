@@ -53,4 +53,13 @@ export TERMIT_SSH_USER=$user TERMIT_SSH_USER_NOSUDO=$user2 TERMIT_SSH_PASSWORD=$
 
 # The app itself (WPF builds here, it does not run); its build installs the terminal's npm packages.
 dotnet build "$root/src/TermitMc.csproj" -nologo -v q -clp:ErrorsOnly
-dotnet test "$here/TermitMc.Tests/TermitMc.Tests.csproj" -nologo
+set +e
+dotnet test "$here/TermitMc.Tests/TermitMc.Tests.csproj" -nologo | tee "$work/test.log"
+status=${PIPESTATUS[0]}
+set -e
+# The plain closing line: "N passed, N failed".
+summary=$(grep -E 'Failed: +[0-9]+, Passed: +[0-9]+' "$work/test.log" | tail -n 1)
+passed=$(sed -E 's/.*Passed: +([0-9]+).*/\1/' <<<"$summary")
+failed=$(sed -E 's/.*Failed: +([0-9]+).*/\1/' <<<"$summary")
+echo "${passed:-0} passed, ${failed:-0} failed"
+exit "$status"
