@@ -329,8 +329,9 @@ public partial class MainWindow
     {
         var brush = new SolidColorBrush(ThemeColor("WarningColor"));
         tab.Background = brush;
-        brush.BeginAnimation(SolidColorBrush.OpacityProperty,
-            new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(600)));
+        var fade = new DoubleAnimation(1, 0, TimeSpan.FromMilliseconds(600));
+        fade.Completed += (_, _) => tab.ClearValue(Control.BackgroundProperty);
+        brush.BeginAnimation(SolidColorBrush.OpacityProperty, fade);
     }
 
     private static Color ThemeColor(string key) => Core.Theming.ThemeManager.GetColor(key);
