@@ -31,6 +31,9 @@ public partial class MainWindow
         /// <summary>Сессию закрывает пользователь или программа: это не обрыв.</summary>
         public bool Stopping { get; set; }
 
+        /// <summary>Сколько раз вкладку останавливали: подключение, начатое раньше, уже не нужно.</summary>
+        public int Stops { get; set; }
+
         public SshProfile Profile => Item.Profile;
     }
 
@@ -100,20 +103,23 @@ public partial class MainWindow
         tab.KeyPassphrase = passphrase;
         MainTabs.SelectedItem = tab.Tab;
         item.State = ConnectionLifecycle.Connecting;
+        var stops = tab.Stops;
         try
         {
             var session = await Task.Run(() => CreateSession(profile, password, passphrase));
-            if (!_terminals.Contains(tab) || _windowClosing)
+            if (!_terminals.Contains(tab) || _windowClosing || tab.Stops != stops)
             {
-                // The tab was closed while connecting.
+                // The tab was closed or stopped while connecting.
                 session.Dispose();
                 return null;
             }
             BindSession(tab, session);
+            tab.Terminal.Focus();
             return session;
         }
         catch (Exception ex)
         {
+            if (tab.Stops != stops) return null;
             item.State = ConnectionLifecycle.Closed;
             tab.Terminal.WriteNotice("Не удалось подключиться: " + ex.Message);
             if (existing is null) RemoveTerminalTab(tab);
@@ -204,16 +210,17 @@ public partial class MainWindow
         AfterSessionsChanged();
         if (!_settings.AutoReconnect) return;
 
+        var stops = tab.Stops;
         for (var attempt = 1; attempt <= _settings.AutoReconnectAttempts; attempt++)
         {
             tab.Item.State = ConnectionLifecycle.Connecting;
             tab.Terminal.WriteNotice($"Переподключение, попытка {attempt} из {_settings.AutoReconnectAttempts}…");
             await Task.Delay(TimeSpan.FromSeconds(Math.Min(2 * attempt, 10)));
-            if (!_terminals.Contains(tab) || tab.Stopping || _windowClosing) return;
+            if (!_terminals.Contains(tab) || tab.Stops != stops || _windowClosing) return;
             try
             {
                 var fresh = await Task.Run(() => CreateSession(tab.Profile, tab.Password, tab.KeyPassphrase));
-                if (!_terminals.Contains(tab) || tab.Stopping || _windowClosing)
+                if (!_terminals.Contains(tab) || tab.Stops != stops || _windowClosing)
                 {
                     fresh.Dispose();
                     return;
@@ -224,6 +231,7 @@ public partial class MainWindow
             }
             catch (Exception ex)
             {
+                if (tab.Stops != stops) return;
                 tab.Terminal.WriteNotice("Не удалось: " + ex.Message);
             }
         }
@@ -248,6 +256,7 @@ public partial class MainWindow
     private void StopSession(TerminalTab tab)
     {
         tab.Stopping = true;
+        tab.Stops++;
         tab.Terminal.Detach();
         var session = tab.Session;
         tab.Session = null;

@@ -124,8 +124,16 @@ public partial class MainWindow
 
     private void EditSnippets(SshProfile? filterProfile)
     {
-        var result = SnippetEditorWindow.Edit(this, _profiles, Snippets, filterProfile);
-        if (ReferenceEquals(result, Snippets)) return;
+        // The editor changes the list it gets in place, so it gets copies: Cancel leaves the snippets as they were.
+        var working = Snippets.Select(s => new SshSnippet
+        {
+            Id = s.Id,
+            Name = s.Name,
+            Command = s.Command,
+            OwnerProfileId = s.OwnerProfileId,
+        }).ToList();
+        var result = SnippetEditorWindow.Edit(this, _profiles, working, filterProfile);
+        if (ReferenceEquals(result, working)) return;
         ReplaceSnippets(result);
         try { SnippetStorage.Save(Snippets); }
         catch (Exception ex) { ShowError("Не удалось сохранить сниппеты: " + ex.Message); }
@@ -202,9 +210,22 @@ public partial class MainWindow
         foreach (var profile in profiles)
         {
             if (_profileItems.FirstOrDefault(i => i.Profile == profile) is not { } item) continue;
-            if (await ConnectAsync(item) is null || TabOf(item) is not { } tab) continue;
-            SendCommand(tab, snippet.Command);
+            var wasOpen = TabOf(item)?.Session is { IsConnected: true };
+            if (await ConnectAsync(item) is not { } session || TabOf(item) is not { } tab) continue;
+            if (wasOpen) RunSnippet(tab, snippet);
+            else _ = SendAfterSetUpAsync(tab, session, snippet.Command);
         }
+    }
+
+    /// <summary>
+    /// Новая сессия ещё настраивается (вход root, строка отчёта о папке): команда — после первого
+    /// отчёта о папке, а у шелла, который его не шлёт, — не позже чем через 10 с.
+    /// </summary>
+    private async Task SendAfterSetUpAsync(TerminalTab tab, SshTerminalSession session, string command)
+    {
+        for (var waited = 0; waited < 10000 && !session.HasCwdReport && session.IsConnected; waited += 200)
+            await Task.Delay(200);
+        if (tab.Session == session) SendCommand(tab, command);
     }
 
     // ───────────────────────────── действия вкладки ─────────────────────────────

@@ -5,6 +5,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
 using System.Windows.Media;
+using System.Windows.Threading;
 using Microsoft.Web.WebView2.Core;
 using Microsoft.Web.WebView2.Wpf;
 using TermitMc.Core.Models;
@@ -146,7 +147,15 @@ public sealed class TerminalControl : UserControl
         return tcs.Task;
     }
 
-    public new void Focus() => Post(new { type = "focus" });
+    /// <summary>
+    /// Клавиатуру — в терминал: WebView2 получает клавиши, только когда в фокусе сам элемент.
+    /// После разметки: у только что выбранной вкладки он ещё не показан.
+    /// </summary>
+    public new void Focus() => Dispatcher.BeginInvoke(() =>
+    {
+        _web.Focus();
+        Post(new { type = "focus" });
+    }, DispatcherPriority.Input);
 
     /// <summary>Отправляет настройки терминала в страницу (при открытии и после сохранения настроек).</summary>
     public void ApplySettings(AppSettings settings)
@@ -204,6 +213,7 @@ public sealed class TerminalControl : UserControl
                 _rows = (uint)m.GetProperty("rows").GetInt32();
                 SendOptions();
                 StartForwarding();
+                if (IsVisible) Focus();
                 break;
             case "input":
                 var text = m.GetProperty("data").GetString() ?? "";
@@ -216,8 +226,7 @@ public sealed class TerminalControl : UserControl
                 try { _session?.Resize(_cols, _rows); } catch { }
                 break;
             case "cwd":
-                var cwd = m.GetProperty("path").GetString() ?? "";
-                _session?.ReportCwd(cwd.StartsWith('~') ? _session.ResolveRemotePath(cwd) : cwd);
+                _session?.ReportCwd(m.GetProperty("path").GetString() ?? "");
                 break;
             case "bell":
                 if (_settings.BellBehavior == "sound") System.Media.SystemSounds.Beep.Play();

@@ -17,10 +17,9 @@
     term.onBell(() => post({ type: 'bell' }));
     term.onSelectionChange(() => post({ type: 'selection', text: term.getSelection() }));
 
-    // OSC 7: ESC ] 7 ; file://<host><path> BEL — текущая папка шелла. У bash путь из \w
-    // может начинаться с «~» — его раскрывает хост.
+    // OSC 7: ESC ] 7 ; file://<host><path> BEL — текущая папка шелла.
     term.parser.registerOscHandler(7, (data) => {
-        const match = /^file:\/\/[^/~]*([/~].*)$/.exec(data);
+        const match = /^file:\/\/[^/]*(\/.*)$/.exec(data);
         if (match) post({ type: 'cwd', path: match[1] });
         return true;
     });

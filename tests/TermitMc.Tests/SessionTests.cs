@@ -75,6 +75,18 @@ public class SessionTests
     }
 
     [Fact]
+    public async Task RunAsRoot_ReportsTheRootShellsFullFolder()
+    {
+        using var session = TestServer.Connect(cwdTracking: true, runAsRoot: true);
+        var output = new TerminalOutput(session);
+        session.BeginForwarding();
+        // The first report comes from the root shell, in root's home.
+        await output.WaitForAsync("\u001b]7;file://t/root\u0007");
+        Type(session, "mkdir -p ~/bar-sub && cd ~/bar-sub\n");
+        await output.WaitForAsync("\u001b]7;file://t/root/bar-sub\u0007");
+    }
+
+    [Fact]
     public async Task RunAsRoot_RefusedSudo_ReportsError()
     {
         using var session = TestServer.Connect(user: TestServer.UserWithoutSudo, runAsRoot: true);

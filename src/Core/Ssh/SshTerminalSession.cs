@@ -265,7 +265,7 @@ namespace TermitMc.Core.Ssh
             {
                 "bash" =>
                     "case \"$PS1\" in *\"]7;\"*) : ;; " +
-                    "*) export PS1=\"\\[\\e]7;file://t\\w\\a\\]$PS1\";; esac",
+                    "*) export PS1=\"\\[\\e]7;file://t\\$PWD\\a\\]$PS1\";; esac",
                 "zsh" =>
                     "case \"${precmd_functions[*]}\" in *termitmc_precmd*) ;; " +
                     "*) termitmc_precmd(){ printf \"\\033]7;file://t%s\\a\" \"$PWD\" }; " +
