@@ -139,16 +139,18 @@ public partial class App : Application
             ? "Ошибка повторяется — приложение будет закрыто, чтобы не зациклиться. Подробности в журнале, их можно прислать для разбора."
             : "Приложение продолжит работать. Если что-то будет выглядеть не так — откройте отчёт заново или перезапустите программу.";
 
+        bool? continued = null;
         try
         {
-            CrashWindow.ShowFor("Интерфейс", e.Exception, canContinue, hint);
+            continued = CrashWindow.ShowFor("Интерфейс", e.Exception, canContinue, hint);
         }
         catch
         {
         }
 
         e.Handled = !repeating;
-        if (repeating)
+        // "Закрыть приложение" (or the title-bar close) closes the app, as a repeating failure does.
+        if (repeating || continued == false)
         {
             Shutdown(1);
         }

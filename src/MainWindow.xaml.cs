@@ -141,7 +141,29 @@ public partial class MainWindow : Window
             return;
         _profiles.Remove(item.Profile);
         SaveProfiles();
-        RebuildProfileItems();
+        // Only this row goes: the others keep their items, states and tabs.
+        _profileItems.Remove(item);
+        foreach (var other in _profileItems)
+            other.OriginalIndex = _profiles.IndexOf(other.Profile);
+    }
+
+    /// <summary>
+    /// Профили из хранилища (после импорта в настройках): новые получают строки, известные
+    /// обновляются на месте, так что их строки и вкладки остаются.
+    /// </summary>
+    private void TakeStoredProfiles()
+    {
+        foreach (var profile in ProfileStorage.Load())
+        {
+            if (_profiles.FirstOrDefault(p => p.Id == profile.Id) is { } known)
+            {
+                ProfileTransfer.MergeInto(known, profile);
+                _profileItems.FirstOrDefault(i => i.Profile == known)?.Refresh();
+                continue;
+            }
+            _profiles.Add(profile);
+            _profileItems.Add(new ProfileItem(profile) { OriginalIndex = _profiles.Count - 1 });
+        }
     }
 
     private void OnProfileMenuOpening(object sender, ContextMenuEventArgs e)
@@ -169,7 +191,10 @@ public partial class MainWindow : Window
     private void OnSettingsClick(object sender, RoutedEventArgs e)
     {
         var window = new SettingsWindow(_settings) { Owner = this };
-        if (window.ShowDialog() != true) return;
+        var saved = window.ShowDialog() == true;
+        // An import writes the profiles to the storage and closes the window unsaved.
+        TakeStoredProfiles();
+        if (!saved) return;
         SaveSettings();
         ApplyTransferFlags();
         ApplyButtonLabels();

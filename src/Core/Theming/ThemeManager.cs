@@ -98,6 +98,15 @@ namespace TermitMc.Core.Theming
             accentButton.Setters.Add(new Setter(Control.BorderBrushProperty, dict["Accent"]));
             dict["AccentButton"] = accentButton;
 
+            // Drop-down lists: the list's system window colour and the items' text follow the theme;
+            // the closed box keeps the system look and colours.
+            var comboBox = new Style(typeof(ComboBox));
+            comboBox.Resources[SystemColors.WindowBrushKey] = dict["BgPanel"];
+            dict[typeof(ComboBox)] = comboBox;
+            var comboBoxItem = new Style(typeof(ComboBoxItem));
+            comboBoxItem.Setters.Add(new Setter(Control.ForegroundProperty, dict["FgMain"]));
+            dict[typeof(ComboBoxItem)] = comboBoxItem;
+
             if (Application.Current is { } app)
             {
                 var merged = app.Resources.MergedDictionaries;
