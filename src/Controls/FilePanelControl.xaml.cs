@@ -310,6 +310,8 @@ public partial class FilePanelControl : WpfUserControl
     private void SetPathTextSilently(string path)
     {
         PathBox.SelectionChanged -= OnFavoritePicked;
+        // No favourite stays picked, so picking the same one again navigates there too.
+        PathBox.SelectedIndex = -1;
         PathBox.Text = path;
         PathBox.SelectionChanged += OnFavoritePicked;
     }
@@ -1138,7 +1140,9 @@ public partial class FilePanelControl : WpfUserControl
         // file-drop branch, which its local paths can satisfy.
         if (e.Data.GetData(DragFormat) is DragPayload { From: var from, Items: var items } && from != this)
         {
-            EntriesDropped?.Invoke(items, from, e.Effects == DragDropEffects.Move);
+            // Effects here still holds all the source allows; the keys decide, as in OnListDragOver.
+            EntriesDropped?.Invoke(items, from,
+                (e.KeyStates & (DragDropKeyStates.ControlKey | DragDropKeyStates.ShiftKey)) != 0);
             return;
         }
         if (e.Data.GetDataPresent(DataFormats.FileDrop)

@@ -73,6 +73,8 @@ public partial class FileManagerControl : UserControl
     private IFileSource? _clipSource;
     private string? _clipFromDir;
     private bool _clipCut;
+    // The file list this manager itself last put on the system clipboard.
+    private List<string>? _clipSystemPaths;
     private bool _allowClipboardExport;
     private readonly List<string> _clipTempDirs = new();
 
@@ -732,6 +734,7 @@ public partial class FileManagerControl : UserControl
         _clipSource = src;
         _clipFromDir = panel.CanonicalPath;
         _clipCut = cut;
+        _clipSystemPaths = null;
 
         // Remote items go to the system clipboard only when export is enabled and the user agrees
         // to a download. Otherwise only the manager's own buffer holds them.
@@ -871,6 +874,7 @@ public partial class FileManagerControl : UserControl
             foreach (var p in localPaths)
                 dropList.Add(p);
             System.Windows.Clipboard.SetFileDropList(dropList);
+            _clipSystemPaths = localPaths;
             var verb = cut ? "Вырезано" : "Скопировано";
             SetDone($"{verb} в буфер: {localPaths.Count} (скачано во TEMP).");
         }
@@ -880,7 +884,7 @@ public partial class FileManagerControl : UserControl
         }
     }
 
-    private static void SetSystemClipboardFromItems(List<EntryVm> items)
+    private void SetSystemClipboardFromItems(List<EntryVm> items)
     {
         var paths = items
             .Where(i => i.Data.Name != ".." && i.Data.FullPath.Length >= 2 && i.Data.FullPath[1] == ':')
@@ -892,6 +896,7 @@ public partial class FileManagerControl : UserControl
             foreach (var p in paths)
                 dropList.Add(p);
             System.Windows.Clipboard.SetFileDropList(dropList);
+            _clipSystemPaths = paths;
         }
     }
 
@@ -901,7 +906,8 @@ public partial class FileManagerControl : UserControl
         {
             // Files from other programs take priority over the manager's own buffer.
             var paths = System.Windows.Clipboard.GetFileDropList().Cast<string>().ToArray();
-            if (paths.Length > 0)
+            // What the manager itself put there pastes through its own buffer below (copy or move).
+            if (paths.Length > 0 && !(_clipItems is not null && _clipSystemPaths is not null && paths.SequenceEqual(_clipSystemPaths)))
             {
                 OnExternalFilesDroppedAsync(ActivePanel, paths);
                 return;
@@ -1275,7 +1281,10 @@ public partial class FileManagerControl : UserControl
         if (source is LocalFileSource && target is LocalFileSource)
         {
             reportTool?.Invoke("direct", null);
-            if (move)
+            // Directory.Move refuses another drive: there a folder move is the copy below, then a delete.
+            var acrossDrives = !string.Equals(Path.GetPathRoot(fullPath), Path.GetPathRoot(targetPath),
+                StringComparison.OrdinalIgnoreCase);
+            if (move && !(item.IsDirectory && acrossDrives))
             {
                 // A move is a rename, so the source is gone afterwards; an existing target the user
                 // agreed to replace is deleted first, since File.Move and Directory.Move refuse it.
@@ -1301,6 +1310,8 @@ public partial class FileManagerControl : UserControl
                 // UI. The token stops both the queued task and the copy loop.
                 await Task.Run(() => CopyLocalTree(fullPath, targetPath, ct,
                     sent => batchPerSent?.Invoke(sent)), ct);
+                if (move)
+                    await source.DeleteAsync(fullPath, true);
             }
             else
             {
