@@ -28,10 +28,10 @@ public partial class MainWindow
         public string Password { get; set; } = "";
         public string KeyPassphrase { get; set; } = "";
 
-        /// <summary>Сессию закрывает пользователь или программа: это не обрыв.</summary>
-        public bool Stopping { get; set; }
-
-        /// <summary>Сколько раз вкладку останавливали: подключение, начатое раньше, уже не нужно.</summary>
+        /// <summary>
+        /// Сколько раз вкладку останавливали: подключение, начатое раньше, уже не нужно.
+        /// Остановленная сессия снята с вкладки, так что её закрытие — не обрыв.
+        /// </summary>
         public int Stops { get; set; }
 
         public SshProfile Profile => Item.Profile;
@@ -183,7 +183,6 @@ public partial class MainWindow
     {
         tab.Session = session;
         tab.TranscriptSource = session;
-        tab.Stopping = false;
         session.ErrorOccurred += message => Dispatcher.BeginInvoke(() => ShowSessionError(tab, message));
         session.Closed += () => Dispatcher.BeginInvoke(() => OnSessionDropped(tab, session));
         tab.Terminal.Attach(session);
@@ -201,7 +200,7 @@ public partial class MainWindow
     /// <summary>Сессия закрылась сама: Dropped и, если включено, переподключение.</summary>
     private async void OnSessionDropped(TerminalTab tab, SshTerminalSession session)
     {
-        if (tab.Session != session || tab.Stopping || _windowClosing) return;
+        if (tab.Session != session || _windowClosing) return;
         tab.Terminal.Detach();
         tab.Session = null;
         session.Dispose();
@@ -255,7 +254,6 @@ public partial class MainWindow
 
     private void StopSession(TerminalTab tab)
     {
-        tab.Stopping = true;
         tab.Stops++;
         tab.Terminal.Detach();
         var session = tab.Session;
@@ -368,7 +366,6 @@ public partial class MainWindow
         _windowClosing = true;
         foreach (var tab in _terminals.ToList())
         {
-            tab.Stopping = true;
             tab.Terminal.Detach();
             try { tab.Session?.Dispose(); } catch { }
             tab.Session = null;
