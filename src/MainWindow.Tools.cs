@@ -373,7 +373,7 @@ public partial class MainWindow
                 continue;
             }
             if (skipAll) continue;
-            existing.TryGetValue(target.TrimEnd('/') + "/" + names[i], out var there);
+            var there = existing[names[i]];
             var decision = UploadConflictWindow.Ask(this, names[i], target, DescribeLocal(paths[i]),
                 there.isDirectory ? "На сервере: папка" : $"На сервере: {EntryVm.FormatSize(there.size)}, изменён {there.modified:dd.MM.yy HH:mm}");
             switch (decision)

@@ -17,8 +17,8 @@ for u in "$user" "$user2"; do
   id "$u" >/dev/null 2>&1 || useradd -m -s /bin/bash "$u"
   echo "$u:$password" | chpasswd
 done
-# One sudo ticket for all of the user's sessions, so the "sudo -i" typed after the check needs no second password.
-printf '%s\n' "Defaults:$user timestamp_type=global" "$user ALL=(ALL) ALL" > /etc/sudoers.d/termittest
+# sudo's default ticket, one per terminal: the "sudo -i" typed into the shell asks for the password again.
+echo "$user ALL=(ALL) ALL" > /etc/sudoers.d/termittest
 chmod 440 /etc/sudoers.d/termittest
 
 work=$(mktemp -d)

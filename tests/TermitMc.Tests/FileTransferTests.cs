@@ -44,6 +44,17 @@ public class FileTransferTests
         Assert.Equal(("a.txt", dir + "/renamed/a.txt", false, 5L), (entry.Name, entry.FullPath, entry.IsDirectory, entry.Size));
         var info = await session.GetRemoteInfoAsync(dir + "/renamed");
         Assert.True(info!.IsDirectory);
+        // An empty folder goes without recursion; a binary file comes back byte for byte.
+        await session.MakeDirectoryAsync(dir + "/empty");
+        await session.DeleteEntryAsync(dir + "/empty", recursive: false);
+        Assert.False(await session.RemoteExistsAsync(dir + "/empty"));
+        var bytes = Enumerable.Range(0, 256).Select(i => (byte)i).ToArray();
+        var local = Path.Combine(TestServer.LocalDir(), "bin.dat");
+        File.WriteAllBytes(local, bytes);
+        await session.UploadFileAsync(local, dir);
+        var back = Path.Combine(TestServer.LocalDir(), "bin.dat");
+        await session.DownloadPathAsync(dir + "/bin.dat", back, isDirectory: false);
+        Assert.Equal(bytes, File.ReadAllBytes(back));
 
         await session.DeleteEntryAsync(dir, recursive: true);
         Assert.False(await session.RemoteExistsAsync(dir));
@@ -131,10 +142,10 @@ public class FileTransferTests
 
         var existing = await session.GetExistingEntriesAsync(dir, new[] { "a.txt", "sub", "missing" });
 
-        // The names that ls found, then stat's details under the full paths.
-        Assert.Equal(new[] { dir + "/a.txt", dir + "/sub", "a.txt", "sub" }, existing.Keys.Order(StringComparer.Ordinal));
-        Assert.Equal((false, 5L), (existing[dir + "/a.txt"].isDirectory, existing[dir + "/a.txt"].size));
-        Assert.True(existing[dir + "/sub"].isDirectory);
+        // The names that ls found, with stat's details.
+        Assert.Equal(new[] { "a.txt", "sub" }, existing.Keys.Order(StringComparer.Ordinal));
+        Assert.Equal((false, 5L), (existing["a.txt"].isDirectory, existing["a.txt"].size));
+        Assert.True(existing["sub"].isDirectory);
     }
 
     [Fact]

@@ -77,10 +77,12 @@ internal sealed partial class ShellTransport : IRemoteTransport
         Task.Run(() =>
         {
             var quoted = QuotePath(remotePath);
-            // -f is passed even without recursion, so a missing path succeeds silently; a
-            // non-empty directory fails because -r is absent.
+            // -f is passed even without recursion, so a missing path succeeds silently. Without
+            // recursion a folder (not a link to one) goes to rmdir, which removes it only when
+            // empty, as the SFTP transport does; rm without -r refuses any folder.
             var flag = recursive ? "-rf" : "-f";
-            Exec($"rm {flag} -- {quoted}", ct);
+            Exec(recursive ? $"rm {flag} -- {quoted}"
+                : $"if [ -d {quoted} ] && [ ! -L {quoted} ]; then rmdir -- {quoted}; else rm {flag} -- {quoted}; fi", ct);
         }, ct);
 
     public Task RenameAsync(string fromPath, string toPath, CancellationToken ct = default) =>
@@ -121,11 +123,14 @@ internal sealed partial class ShellTransport : IRemoteTransport
                 var sizeStr = m.Groups[2].Value;
                 var name = m.Groups[3].Value;
                 if (name.Contains(" -> ")) name = name[..name.IndexOf(" -> ", StringComparison.Ordinal)];
+                // ls -ld prints the path as given; the entry's name is its last segment, as in
+                // the SFTP transport.
+                name = name.TrimEnd('/');
+                name = name[(name.LastIndexOf('/') + 1)..];
                 var isDir = perms.Length > 0 && perms[0] == 'd';
                 long.TryParse(sizeStr, NumberStyles.None, CultureInfo.InvariantCulture, out var size);
                 if (isDir) size = 0;
-                // Keeps the caller's remotePath; the name is exactly what ls -ld printed, which
-                // may be the full path.
+                // Keeps the caller's remotePath as the full path.
                 return new FileEntry(name, remotePath, isDir, size, DateTime.MinValue, perms);
             }
             catch { return null; }
@@ -144,19 +149,24 @@ internal sealed partial class ShellTransport : IRemoteTransport
             // Five minutes for the whole file, compared with 30 seconds in Exec, because the
             // entire content arrives in one call.
             cmd.CommandTimeout = TimeSpan.FromMinutes(5);
-            var result = cmd.Execute();
+            // Output is copied to the file as bytes, so binary files and non-UTF-8 text arrive
+            // byte for byte.
+            var ar = cmd.BeginExecute();
+            long length;
+            using (var local = File.Create(localPath))
+            {
+                cmd.OutputStream.CopyTo(local);
+                length = local.Length;
+            }
+            cmd.EndExecute(ar);
             if (cmd.ExitStatus != 0)
             {
                 var err = cmd.Error?.TrimEnd() ?? "";
                 throw new InvalidOperationException(string.IsNullOrEmpty(err) ? $"cat: код выхода {cmd.ExitStatus}" : err);
             }
-            // Output comes back as a string and is re-encoded as UTF-8, so binary files or
-            // non-UTF-8 text do not round-trip byte for byte.
-            var data = Encoding.UTF8.GetBytes(result ?? "");
-            File.WriteAllBytes(localPath, data);
             // Only one progress call, after the whole transfer, because nothing is known while cat
             // is running.
-            progress?.Invoke(data.Length, data.Length);
+            progress?.Invoke(length, length);
         }, ct);
 
     /// <summary>

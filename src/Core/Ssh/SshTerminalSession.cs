@@ -58,6 +58,7 @@ namespace TermitMc.Core.Ssh
         private int _transcriptStart;
         private long _transcriptBytes;
         private readonly Encoding _terminalEncoding;
+        private Decoder? _outputDecoder;
         private bool _forwardingOutput;
 
         public string Host => _host;
@@ -134,8 +135,18 @@ namespace TermitMc.Core.Ssh
             }
 
             // The transport is detected last, after the shell is set up. In "Sftp" mode a failed
-            // probe throws out of the constructor.
-            _transport = DetectTransport();
+            // probe throws out of the constructor, which releases the shell and the client first.
+            try
+            {
+                _transport = DetectTransport();
+            }
+            catch
+            {
+                _disposed = true;
+                _shell.Dispose();
+                _client.Dispose();
+                throw;
+            }
         }
         /// <summary>
         /// The client error is forwarded and Closed is raised at most once. Unlike FireClosedOnce,
@@ -154,11 +165,12 @@ namespace TermitMc.Core.Ssh
         {
             if (_transportMode == "Shell")
                 return new ShellTransport(_client);
+            SftpClient? sftp = null;
             try
             {
                 var info = SshAuth.BuildConnectionInfo(_host, _port, _userName, _authMode, _password, _keyPath, _keyPassphrase);
                 info.Timeout = TimeSpan.FromSeconds(5);
-                var sftp = new SftpClient(info)
+                sftp = new SftpClient(info)
                 {
                     KeepAliveInterval = TimeSpan.FromSeconds(30),
                     OperationTimeout = TimeSpan.FromSeconds(5),
@@ -177,6 +189,8 @@ namespace TermitMc.Core.Ssh
             }
             catch
             {
+                // A client that connected but failed the probe is released too.
+                sftp?.Dispose();
             }
             if (_transportMode == "Sftp")
             {
@@ -217,12 +231,23 @@ namespace TermitMc.Core.Ssh
                 }
 
                 // The root shell is entered by typing into the interactive stream, after the pause
-                // for the prompt above. Cwd injection follows, after a further pause, so it lands in
-                // the root shell.
+                // for the prompt above. sudo keeps its ticket per terminal by default, so the check
+                // above may not cover this shell: a password prompt of its own (-p; "%%" prints
+                // as "%", so the echoed command never matches it) is answered with the password.
+                // Cwd injection follows, after a further pause, so it lands in the root shell.
                 try
                 {
                     if (_disposed || !IsConnected) return;
-                    Write(Encoding.UTF8.GetBytes(" sudo -i\n"));
+                    var seen = GetTranscriptBytes().Length;
+                    Write(Encoding.UTF8.GetBytes(" sudo -i -p 'termitmc%%sudo: '\n"));
+                    for (var i = 0; i < 15 && !_disposed; i++)
+                    {
+                        await Task.Delay(100);
+                        if (!Encoding.UTF8.GetString(GetTranscriptBytes().AsSpan(seen)).Contains("termitmc%sudo: "))
+                            continue;
+                        Write(Encoding.UTF8.GetBytes(_password + "\n"));
+                        break;
+                    }
                     await Task.Delay(1500);
                     if (_disposed || !IsConnected) return;
                     ScheduleCwdInjection();
@@ -373,7 +398,11 @@ namespace TermitMc.Core.Ssh
             // re-encoded, and input goes the opposite way in DecodeInput.
             if (_terminalEncoding.CodePage == Encoding.UTF8.CodePage)
                 return raw;
-            return Encoding.UTF8.GetBytes(_terminalEncoding.GetString(raw));
+            // One decoder for the whole stream keeps a character split between two chunks.
+            _outputDecoder ??= _terminalEncoding.GetDecoder();
+            var chars = new char[_outputDecoder.GetCharCount(raw, 0, raw.Length)];
+            _outputDecoder.GetChars(raw, 0, raw.Length, chars, 0);
+            return Encoding.UTF8.GetBytes(chars);
         }
         private byte[] DecodeInput(byte[] utf8)
         {
@@ -1122,7 +1151,7 @@ namespace TermitMc.Core.Ssh
                 ct.ThrowIfCancellationRequested();
                 // Closing the input and disposing both commands on user cancel interrupts reads or
                 // writes that are blocked inside SSH.NET and do not observe the token themselves.
-                ct.Register(() =>
+                using var cancelRegistration = ct.Register(() =>
                 {
                     try
                     {
@@ -1213,9 +1242,9 @@ namespace TermitMc.Core.Ssh
 
                 // The producer reads tar output from the source host while this loop writes it to
                 // the destination, so a slow side does not stall reads on the other. The channel
-                // is unbounded, so memory grows if the source outruns the destination.
-                var channel = Channel.CreateUnbounded<byte[]>(
-                    new UnboundedChannelOptions { SingleReader = true, SingleWriter = true });
+                // holds at most 16 chunks (4 MiB); a source that outruns the destination waits.
+                var channel = Channel.CreateBounded<byte[]>(
+                    new BoundedChannelOptions(16) { SingleReader = true, SingleWriter = true });
                 long sent = 0;
                 Exception? producerError = null;
                 Task producer = Task.Run(async () =>
@@ -1311,6 +1340,8 @@ namespace TermitMc.Core.Ssh
             }
             finally
             {
+                // Stops the watchdog.
+                stallCts.Cancel();
                 try
                 {
                     dstInput?.Close();
@@ -1482,7 +1513,8 @@ namespace TermitMc.Core.Ssh
                             var fileDirPath = j <= 0 ? "/" : scpTarget[..j];
                             try
                             {
-                                scp.Upload(new CancellableReadStream(fileInfos[i].OpenRead(), cancellationToken), scpTarget);
+                                using var localFile = fileInfos[i].OpenRead();
+                                scp.Upload(new CancellableReadStream(localFile, cancellationToken), scpTarget);
                             }
                             catch (Exception ex) when (cancellationToken.IsCancellationRequested)
                             {
@@ -1504,7 +1536,8 @@ namespace TermitMc.Core.Ssh
                                     if (wantsProgress)
                                         scp.Uploading += uploadingHandler!;
                                     MkRemoteDir(this, fileDirPath);
-                                    scp.Upload(new CancellableReadStream(fileInfos[i].OpenRead(), cancellationToken), scpTarget);
+                                    using (var localFile = fileInfos[i].OpenRead())
+                                        scp.Upload(new CancellableReadStream(localFile, cancellationToken), scpTarget);
                                     // If the retry succeeds, the path is taken back off the
                                     // skipped list, so the returned list holds only files that
                                     // never arrived.
@@ -1576,8 +1609,8 @@ namespace TermitMc.Core.Ssh
                         return entries;
                     var realDir = ResolveRemotePath(remoteDirectory).TrimEnd('/');
                     // stat prints name, mode string, size and mtime separated by tabs (--printf,
-                    // since -c leaves "\\t" as it is). %n echoes the full path given, so the key
-                    // written below is that full path, not the short name from ls.
+                    // since -c leaves "\\t" as it is). %n echoes the full path given, so the
+                    // directory part is cut off and the details go under the short name from ls.
                     var statSb = new StringBuilder("stat --printf '%n\\t%A\\t%s\\t%Y\\n' --");
                     foreach (var n in entries.Keys.ToList())
                     {
@@ -1597,7 +1630,7 @@ namespace TermitMc.Core.Ssh
                             long.TryParse(parts[2], out var size);
                             long.TryParse(parts[3], out var epoch);
                             bool isDir = parts[1].Length > 0 && parts[1][0] == 'd';
-                            entries[parts[0]] = (isDir, size, DateTimeOffset.FromUnixTimeSeconds(epoch).LocalDateTime);
+                            entries[parts[0][(realDir.Length + 1)..]] = (isDir, size, DateTimeOffset.FromUnixTimeSeconds(epoch).LocalDateTime);
                         }
                     }
                 }
