@@ -92,6 +92,7 @@ public partial class MainWindow : Window
 
     private void RebuildProfileItems()
     {
+        foreach (var old in _profileItems) old.Detach();
         _profileItems.Clear();
         for (var i = 0; i < _profiles.Count; i++)
             _profileItems.Add(new ProfileItem(_profiles[i]) { OriginalIndex = i });
@@ -143,6 +144,7 @@ public partial class MainWindow : Window
         SaveProfiles();
         // Only this row goes: the others keep their items, states and tabs.
         _profileItems.Remove(item);
+        item.Detach();
         foreach (var other in _profileItems)
             other.OriginalIndex = _profiles.IndexOf(other.Profile);
     }

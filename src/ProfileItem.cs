@@ -24,6 +24,9 @@ public sealed class ProfileItem : INotifyPropertyChanged {
     ThemeManager.ThemeChanged += OnThemeChanged;
   }
 
+  /// <summary>Called when the row is dropped, so the theme event no longer holds it.</summary>
+  public void Detach() => ThemeManager.ThemeChanged -= OnThemeChanged;
+
   private void OnThemeChanged() {
     OnPropertyChanged(nameof(StateBrush));
     OnPropertyChanged(nameof(TitleBrush));

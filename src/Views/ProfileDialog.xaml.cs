@@ -294,6 +294,9 @@ public partial class ProfileDialog : Window
         // example "user@srv_22" on Windows.
         var baseName = SanitizeFileName(identity.Length > 0 ? identity : System.IO.Path.GetFileName(selected));
         var candidate = System.IO.Path.Combine(sshDir, baseName);
+        // A key already there under that name stays: the copy takes the next free name.
+        if (File.Exists(candidate))
+            candidate = FindNextKeyPath(sshDir, baseName);
 
         var result = ThemedMessageBox.Show(this,
             $"Файл ключа лежит вне папки {sshDir} и может потеряться " +
@@ -306,9 +309,8 @@ public partial class ProfileDialog : Window
 
         try
         {
-            // overwrite: true replaces an existing file of the same name in ~/.ssh without
-            // warning; the prompt above showed only the target name.
-            File.Copy(selected, candidate, overwrite: true);
+            // The name is free, so no key in ~/.ssh is replaced.
+            File.Copy(selected, candidate, overwrite: false);
             return candidate;
         }
         catch (Exception ex)
@@ -487,8 +489,8 @@ public partial class ProfileDialog : Window
                 // Путь — ровно тот ключ, чья публичная часть только что установлена.
                 AuthModeCombo.SelectedValue = "key";
                 // The path is set again after switching mode, because the user may have edited the
-                // box during the await.
-                KeyPathBox.Text = keyPath;
+                // box during the await. The private key is the .pub path without its ending.
+                KeyPathBox.Text = pubPath[..^".pub".Length];
             }
         }
         catch (Renci.SshNet.Common.SshAuthenticationException)

@@ -55,7 +55,12 @@ public partial class SettingsWindow : Window
         _settings = settings;
         SettingsTabs.SelectedIndex = Math.Clamp(_lastTabIndex, 0,
             SettingsTabs.Items.Count - 1);
-        SettingsTabs.SelectionChanged += (_, _) => SaveTabState();
+        // Only the tabs' own switch counts: the combo boxes' selection changes bubble up here too.
+        SettingsTabs.SelectionChanged += (_, e) =>
+        {
+            if (ReferenceEquals(e.OriginalSource, SettingsTabs))
+                SaveTabState();
+        };
         Loaded += (_, _) =>
         {
             // Восстановить прокрутку при открытии
@@ -146,7 +151,7 @@ public partial class SettingsWindow : Window
             "1252" or "cp1252" or "latin1" => "windows-1252",
             "28605" => "iso-8859-15",
             "1253" => "windows-1253",
-            "28597" => "iso-8859-7",
+            "28597" or "iso-8859-7" => "windows-1253",
             "1254" => "windows-1254",
             "1255" => "windows-1255",
             "1256" => "windows-1256",
@@ -359,16 +364,22 @@ public partial class SettingsWindow : Window
                 var oldDir = Core.Storage.StoragePathResolver.GetStorageDir(s.StoreSettingsInAppFolder);
                 var newDir = Core.Storage.StoragePathResolver.GetStorageDir(newStore);
                 var toMove = new[] { "settings.json", "profiles.json", "snippets.json", "favorites.json" };
-                foreach (var f in toMove)
+                var present = toMove.Where(f => File.Exists(Path.Combine(oldDir, f))).ToList();
+                foreach (var f in present)
                     Core.Storage.StoragePathResolver.MigrateFile(Path.Combine(oldDir, f), Path.Combine(newDir, f));
 
-                // A file still present in the old folder counts as a failed move. The storage is
-                // still recreated at newDir after the warning.
+                // A file still present in the old folder counts as a failed move. Then the files
+                // that did move go back and everything stays in the old folder, as the warning says.
                 bool leftover = toMove.Any(f => File.Exists(Path.Combine(oldDir, f)));
                 if (leftover)
+                {
+                    foreach (var f in present.Where(f => !File.Exists(Path.Combine(oldDir, f))))
+                        Core.Storage.StoragePathResolver.MigrateFile(Path.Combine(newDir, f), Path.Combine(oldDir, f));
                     ThemedMessageBox.Show(this, "Не удалось перенести файлы в новое место.\nНастройки хранятся в прежней папке.", "Перенос", ThemedIcon.Warning);
-
-                mwStore.RecreateStorages(newDir);
+                    newStore = s.StoreSettingsInAppFolder;
+                }
+                else
+                    mwStore.RecreateStorages(newDir);
             }
         }
         // The flag is saved even when there is no MainWindow owner to migrate the files.
