@@ -990,8 +990,13 @@ public partial class FilePanelControl : WpfUserControl
                 if (!entry.IsComputingSize && entry.HasDirectorySize) continue;
                 long? size;
                 try { size = await ComputeDirSizeAsync(src, entry.Data.FullPath); }
-                catch { return; }
-                if (size is not { } bytes) continue;
+                catch { size = null; }
+                if (size is not { } bytes)
+                {
+                    // A failed count leaves the folder unmarked, so a later pass sizes it again.
+                    await Dispatcher.InvokeAsync(entry.EndComputingSize);
+                    continue;
+                }
                 DirSizeCache[key] = bytes;
                 await Dispatcher.InvokeAsync(() =>
                 {

@@ -134,6 +134,12 @@ else
  private static void DeleteLocalEntry(DirectoryInfo dir, CancellationToken ct)
     {
      ct.ThrowIfCancellationRequested();
+     // A junction or folder link goes as a link: the files of its target, outside the tree, stay.
+     if (dir.Attributes.HasFlag(FileAttributes.ReparsePoint))
+     {
+        dir.Delete();
+        return;
+     }
         foreach (var file in dir.EnumerateFiles())
  {
   ct.ThrowIfCancellationRequested();

@@ -261,7 +261,7 @@ public partial class EntryPropertiesWindow : Window
             var path = entry.Data.FullPath;
             try
             {
-                ApplyLocalAttrs(new FileInfo(path), errors);
+                ApplyLocalAttrs(entry.IsDirectory ? new DirectoryInfo(path) : new FileInfo(path), errors);
                 if (recursive && entry.IsDirectory)
                 {
                     foreach (var f in Directory.EnumerateFiles(path, "*", SearchOption.AllDirectories))

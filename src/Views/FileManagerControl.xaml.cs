@@ -62,6 +62,8 @@ public partial class FileManagerControl : UserControl
     // происходит через WhenAny(op, _sessionGone.Task): либо операция закончилась, либо
     // сессия умерла — тогда операция просто прекращается, без ложного «готово».
     private TaskCompletionSource<bool> _sessionGone = NewSessionGone();
+    // The sources the current operation works on: only their sessions' close stops it.
+    private IFileSource?[] _opSources = [];
     private DispatcherTimer? _editWatchTimer;
     private readonly List<EditWatch> _editWatches = new();
     private readonly Dictionary<SshTerminalSession, Action> _trackedSessions = new();
@@ -297,9 +299,12 @@ public partial class FileManagerControl : UserControl
     private void HandleSessionClosing(SshTerminalSession session)
     {
         // Cancelling alone does not wake an await that ignores the token. The close signal on the
-        // next line covers that case.
-        _cts?.Cancel();            // остановить зависшую операцию на этой сессии
-        _sessionGone.TrySetResult(true); // и разбудить ждущий await — иначе он висит вечно
+        // next line covers that case. An operation on a local drive or another session goes on.
+        if (_opSources.Any(s => s is SessionFileSource os && os.Session == session))
+        {
+            _cts?.Cancel();            // остановить зависшую операцию на этой сессии
+            _sessionGone.TrySetResult(true); // и разбудить ждущий await — иначе он висит вечно
+        }
         var leftWasHere = LeftPanel.Source is SessionFileSource ls && ls.Session == session;
         var rightWasHere = RightPanel.Source is SessionFileSource rs && rs.Session == session;
 
@@ -590,7 +595,7 @@ public partial class FileManagerControl : UserControl
         string? sourceDir = null)
     {
         // BeginOperation creates _cts, which the loop's null-forgiving access below relies on.
-        BeginOperation($"{verb}: {items.Count} объ.");
+        BeginOperation($"{verb}: {items.Count} объ.", source, target);
         _replaceAll = false;
         _skipAll = false;
 
@@ -787,14 +792,17 @@ public partial class FileManagerControl : UserControl
         {
             if (i.IsDirectory)
             {
-                var dsz = await session.GetRemoteDirSizeAsync(i.Data.FullPath);
+                long? dsz;
+                // An unknown size only leaves the bar short; the download below reports failures.
+                try { dsz = await session.GetRemoteDirSizeAsync(i.Data.FullPath); }
+                catch { dsz = null; }
                 if (dsz is > 0) batchTotal += dsz.Value;
             }
             else batchTotal += Math.Max(i.Data.Size, 0);
         }
         // Yields to the dispatcher once after the size scan, before the operation UI is shown.
         await Task.Yield();
-        BeginOperation($"Скачивание в буфер: {remoteItems.Count} объ.");
+        BeginOperation($"Скачивание в буфер: {remoteItems.Count} объ.", sfs);
         ShowBarOuter(force: true);
 
         var localPaths = new List<string>();
@@ -1564,7 +1572,9 @@ public partial class FileManagerControl : UserControl
                 return false;
             default: // Отмена
                 // Cancel throws here so the whole batch stops, not just this entry.
-                // ExecuteTransferAsync rethrows it past its per-item catch.
+                // ExecuteTransferAsync rethrows it past its per-item catch. The token is cancelled
+                // too, so the batch ends as stopped, not with a "done" summary.
+                _cts?.Cancel();
                 throw new OperationCanceledException();
         }
     }
@@ -1841,6 +1851,7 @@ public partial class FileManagerControl : UserControl
             EndOperation();
             ThemedMessageBox.Show(System.Windows.Window.GetWindow(this), "Не удалось скачать:\n" + ex.Message,
                 "Просмотр", ThemedIcon.Warning, ThemedButtons.Ok);
+            TryDeletePath(tempDir);
             return;
         }
         EndOperation();
@@ -1942,6 +1953,9 @@ public partial class FileManagerControl : UserControl
                 // Waits 3 s after the first recorded event before looking, so an editor's burst of
                 // writes settles into one prompt.
                 if ((DateTime.UtcNow - changedAt).TotalSeconds < 3) continue;
+                // While another operation runs, the prompt waits for a later tick: the upload
+                // would take over that operation's token, signal and status.
+                if (_busy) continue;
 
                 DateTime lastWriteUtc;
                 try { lastWriteUtc = File.GetLastWriteTimeUtc(watch.TempPath); }
@@ -1973,7 +1987,7 @@ public partial class FileManagerControl : UserControl
                     continue;
                 }
 
-                BeginOperation("Заливаю правку: " + remoteName);
+                BeginOperation("Заливаю правку: " + remoteName, watch.Source);
                 try
                 {
                     await watch.Source.Session.UploadFileAsync(watch.TempPath,
@@ -2077,14 +2091,14 @@ public partial class FileManagerControl : UserControl
                 ThemedIcon.Warning, ThemedButtons.YesNo) != ThemedResult.Yes)
             return;
 
-        BeginOperation($"Удаление: {items.Count} объ.");
+        BeginOperation($"Удаление: {items.Count} объ.", source);
         switch (source)
         {
-            case LocalFileSource: ShowOperationChrome(tool: "direct"); break;
+            case LocalFileSource: ShowOperationChrome(tool: "direct", operation: "Удаление"); break;
             case SessionFileSource srcSsn:
                 var tool = srcSsn.Session.PreferShellOps ? "rm -rf" 
                     : (srcSsn.Session.SftpAvailable ? "sftp" : "shell");
-                ShowOperationChrome(tool: tool);
+                ShowOperationChrome(tool: tool, operation: "Удаление");
                 break;
         }
 
@@ -2158,10 +2172,11 @@ public partial class FileManagerControl : UserControl
 
     // ---------- Индикатор операции ----------
 
-    private void BeginOperation(string title)
+    private void BeginOperation(string title, params IFileSource?[] sources)
     {
         _busy = true;
         _cts = new CancellationTokenSource();
+        _opSources = sources;
         // A fresh signal for every operation. Once set, a TaskCompletionSource stays set, so
         // reusing the old one would make every later operation look as if its session had already
         // closed.
@@ -2217,6 +2232,12 @@ public partial class FileManagerControl : UserControl
     private void SetDone(string text, string? tool = null, string? operation = null)
     {
         StatusCommand.Text = text;
+        // The tools used, with the reason tar did not go, stay in the transport badge.
+        if (tool is { Length: > 0 })
+        {
+            StatusTransport.Text = tool;
+            TransportBadge.Visibility = Visibility.Visible;
+        }
         if (_showOpTime && _lastElapsed is { } elapsed)
         {
             StatusTime.Text = FormatElapsed(elapsed);
