@@ -1,6 +1,5 @@
 using System.IO;
 using System.Globalization;
-using System.Text;
 using System.Text.RegularExpressions;
 using Renci.SshNet;
 
