@@ -9,7 +9,7 @@ namespace TermitMc.Controls;
 /// <summary>
 /// One side of the dual file manager: either this PC or a remote SSH/SFTP host.
 /// Implementations: <see cref="LocalFileSource"/> (System.IO) and
-/// <see cref="RemoteFileSource"/> (an <see cref="IRemoteTransport"/>).
+/// <see cref="SessionFileSource"/> (an <see cref="IRemoteTransport"/>).
 /// </summary>
 public interface IFileSource
 {

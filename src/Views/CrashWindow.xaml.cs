@@ -52,9 +52,9 @@ public partial class CrashWindow : Window {
   }
 
   public static bool ShowFor(string source, Exception exception, bool canContinue, string? hint = null) {
-    // The report embeds the log tail returned after appending this exception.
-    string logTail = CrashReport.AppendLog(source, exception);
-    string report = CrashReport.BuildReport(source, exception, logTail);
+    // The report names the log file that this exception was just appended to.
+    string logPath = CrashReport.AppendLog(source, exception);
+    string report = CrashReport.BuildReport(source, exception, logPath);
 
     var window = new CrashWindow("Непредвиженная ошибка", CrashReport.Describe(exception), report, canContinue, false, hint);
 

@@ -82,13 +82,13 @@ public partial class FarmRunWindow : Window
 
     private void UpdateRunButton()
     {
-        var checked_n = _servers.Count(s => s.IsChecked);
+        var checkedCount = _servers.Count(s => s.IsChecked);
         RunButton.Content = SnippetCombo.SelectedItem == null ? "Запустить"
-            : checked_n == 0 ? "Запустить (никто не выбран)"
-            : checked_n == 1 ? "Запустить на 1 сервере"
-            : $"Запустить на {checked_n} серверах";
+            : checkedCount == 0 ? "Запустить (никто не выбран)"
+            : checkedCount == 1 ? "Запустить на 1 сервере"
+            : $"Запустить на {checkedCount} серверах";
         // Run is enabled only when a snippet is chosen and at least one server is checked.
-        RunButton.IsEnabled = SnippetCombo.SelectedItem != null && checked_n > 0;
+        RunButton.IsEnabled = SnippetCombo.SelectedItem != null && checkedCount > 0;
     }
 
     private void OnSelectAllClick(object sender, RoutedEventArgs e)

@@ -112,9 +112,9 @@ public partial class FileManagerControl : UserControl
         StatusCommand.Text = text;
         TransportBadge.Visibility = Visibility.Collapsed;
         OperationBadge.Visibility = Visibility.Collapsed;
-        Sep2.Visibility = Visibility.Collapsed;
-        Sep3.Visibility = Visibility.Collapsed;
-        Sep4.Visibility = Visibility.Collapsed;
+        TransportSeparator.Visibility = Visibility.Collapsed;
+        OperationSeparator.Visibility = Visibility.Collapsed;
+        StatusSeparator.Visibility = Visibility.Collapsed;
         TimeBadge.Visibility = Visibility.Collapsed;
         ProgressArea.Visibility = Visibility.Collapsed;
         StopButton.Visibility = Visibility.Collapsed;
@@ -125,9 +125,9 @@ public partial class FileManagerControl : UserControl
 
     private void ShowOperationChrome(string? tool = null, string? operation = null)
     {
-        Sep2.Visibility = Visibility.Visible;
-        Sep3.Visibility = Visibility.Visible;
-        Sep4.Visibility = Visibility.Visible;
+        TransportSeparator.Visibility = Visibility.Visible;
+        OperationSeparator.Visibility = Visibility.Visible;
+        StatusSeparator.Visibility = Visibility.Visible;
         TimeBadge.Visibility = Visibility.Visible;
         ProgressArea.Visibility = Visibility.Visible;
         StopButton.Visibility = Visibility.Visible;
@@ -2213,9 +2213,9 @@ public partial class FileManagerControl : UserControl
         _opTimer.Stop();
         TransportBadge.Visibility = Visibility.Collapsed;
         OperationBadge.Visibility = Visibility.Collapsed;
-        Sep2.Visibility = Visibility.Collapsed;
-        Sep3.Visibility = Visibility.Collapsed;
-        Sep4.Visibility = Visibility.Collapsed;
+        TransportSeparator.Visibility = Visibility.Collapsed;
+        OperationSeparator.Visibility = Visibility.Collapsed;
+        StatusSeparator.Visibility = Visibility.Collapsed;
         ProgressArea.Visibility = Visibility.Collapsed;
         OpProgress.IsIndeterminate = true;
         OpProgress.Value = 0;

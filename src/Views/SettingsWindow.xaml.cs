@@ -66,8 +66,8 @@ public partial class SettingsWindow : Window
             // Восстановить прокрутку при открытии
             if (_lastScrollOffsets.TryGetValue(SettingsTabs.SelectedIndex, out var offset))
             {
-                var tv = SettingsTabs.SelectedItem as TabItem;
-                if (tv?.Content is ScrollViewer sv)
+                var tab = SettingsTabs.SelectedItem as TabItem;
+                if (tab?.Content is ScrollViewer sv)
                     sv.ScrollToVerticalOffset(offset);
             }
         };
@@ -449,8 +449,8 @@ public partial class SettingsWindow : Window
         var snippets = new List<SshSnippet>();
         if (scope == ExportScope.All)
         {
-            var ms = Owner as MainWindow;
-            snippets = ms != null ? ms.Snippets : new SnippetStorage().Load();
+            var mwExport = Owner as MainWindow;
+            snippets = mwExport != null ? mwExport.Snippets : new SnippetStorage().Load();
         }
 
         try

@@ -45,17 +45,17 @@ public static partial class PromptPathParser
             // В строке мог быть несколько соседних prompt'ов (scrollback
             // страновит многослойных rows). Берём последнее срабатывание в
             // этой строке — самая свежая prompt в ней ближе к тексту.
-            var m = UserHostColon().Matches(line);
+            var userHostMatches = UserHostColon().Matches(line);
             // A line can hold several prompts; the last match is the freshest one.
-            var match = m is { Count: > 0 } ? m[^1] : null;
+            var match = userHostMatches is { Count: > 0 } ? userHostMatches[^1] : null;
             if (match is not null)
             {
                 path = match.Groups[1].Value;
                 return true;
             }
 
-            var m2 = Brackets().Matches(line);
-            match = m2 is { Count: > 0 } ? m2[^1] : null;
+            var bracketMatches = Brackets().Matches(line);
+            match = bracketMatches is { Count: > 0 } ? bracketMatches[^1] : null;
             if (match is not null)
             {
                 // The bracket pattern lets the path run up to "]", so trailing spaces before the
@@ -73,8 +73,8 @@ public static partial class PromptPathParser
             // Only the last line is tried here, because a bare "~/x $" pattern also matches
             // ordinary output text.
             var last = linesOldestFirst[^1];
-            var m3 = BarePath().Matches(last);
-            var bare = m3 is { Count: > 0 } ? m3[^1] : null;
+            var bareMatches = BarePath().Matches(last);
+            var bare = bareMatches is { Count: > 0 } ? bareMatches[^1] : null;
             if (bare is not null)
             {
                 path = bare.Groups[1].Value;

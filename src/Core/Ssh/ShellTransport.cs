@@ -44,12 +44,12 @@ internal sealed partial class ShellTransport : IRemoteTransport
                 var perms = m.Groups[1].Value;
                 // size — если не парсится, ставим 0.
                 var sizeStr = m.Groups[2].Value;
-                var raw2 = m.Groups[3].Value;
+                var name = m.Groups[3].Value;
 
-                if (raw2 is "." or "..") continue;
+                if (name is "." or "..") continue;
 
                 // "name -> target" для symlinks: отрезаем совсем.
-                if (raw2.Contains(" -> ")) raw2 = raw2[..raw2.IndexOf(" -> ", StringComparison.Ordinal)];
+                if (name.Contains(" -> ")) name = name[..name.IndexOf(" -> ", StringComparison.Ordinal)];
 
                 var isDir = perms.Length > 0 && perms[0] == 'd';
                 long.TryParse(sizeStr, NumberStyles.None, CultureInfo.InvariantCulture, out var size);
@@ -60,11 +60,11 @@ internal sealed partial class ShellTransport : IRemoteTransport
                 var dir = remotePath.TrimEnd('/');
                 // Trimming the trailing slash means the root "/" becomes an empty string, which
                 // avoids paths like "//etc".
-                var full = dir.Length == 0 ? "/" + raw2 : dir + "/" + raw2;
+                var full = dir.Length == 0 ? "/" + name : dir + "/" + name;
 
                 // ls text output gives no reliable timestamp, so Modified is always
                 // DateTime.MinValue.
-                list.Add(new FileEntry(raw2, full, isDir, size, DateTime.MinValue, perms));
+                list.Add(new FileEntry(name, full, isDir, size, DateTime.MinValue, perms));
             }
             return list;
         }, ct);
@@ -211,7 +211,7 @@ internal sealed partial class ShellTransport : IRemoteTransport
         // as is.
         if (cmd.ExitStatus != 0 && !string.IsNullOrWhiteSpace(cmd.Error))
         {
-            // Некоторые "soft" ошибки (рm без -f → "No such file") — давим, пусть делает вызывающий.
+            // Некоторые "soft" ошибки (rm без -f → "No such file") — давим, пусть делает вызывающий.
             var err = cmd.Error.TrimEnd();
             // Only "No such file" coming from an rm command is swallowed; the same text from any
             // other command still throws.
