@@ -71,7 +71,7 @@ public partial class FilePanelControl : WpfUserControl
             if (PathBox.IsDropDownOpen)
             {
                 PathBox.IsDropDownOpen = false;// закрыть список НЕ меняя сам текст
-                if ((PathBox.SelectedItem as FavoritePath) is { } fav)
+                if (PathBox.SelectedItem is FavoritePath fav)
                 {
                     _ = NavigateAsync(fav.Path);
                     return;
@@ -217,7 +217,7 @@ public partial class FilePanelControl : WpfUserControl
     /// <summary>Клик по записи выпавшего списка — навигация в эту папку.</summary>
     private async void OnFavoritePicked(object? sender, SelectionChangedEventArgs e)
     {
-        if ((PathBox.SelectedItem as FavoritePath) is { } fav)
+        if (PathBox.SelectedItem is FavoritePath fav)
             await NavigateAsync(fav.Path);
     }
 

@@ -165,14 +165,14 @@ else
     if (Directory.Exists(fullPath))
         {
     var d = new DirectoryInfo(fullPath);
-    return ((long)0, d.LastWriteTime);
+    return (0, d.LastWriteTime);
     }
       if (File.Exists(fullPath))
 {
     var f = new FileInfo(fullPath);
     return (f.Length, f.LastWriteTime);
  }
-            return ((long size, DateTime modified)?)null;
+            return null;
         }), ct);
 
     public Task RenameAsync(string fromPath, string toPath, CancellationToken ct = default) =>

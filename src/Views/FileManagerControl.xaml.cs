@@ -633,9 +633,8 @@ public partial class FileManagerControl : UserControl
                 void Announce(long total)
                 {
                     if (total <= itemAnnounced) return;
-                    var grow = total;
                     var already = Math.Max(itemAnnounced, itemBudget);
-                    if (grow > already) batch.TotalBytes += grow - already;
+                    if (total > already) batch.TotalBytes += total - already;
                     itemAnnounced = total;
                     batch.Show(this);
                 }
@@ -1224,7 +1223,7 @@ public partial class FileManagerControl : UserControl
     /// </summary>
     private async Task<string?> TransferEntryAsync(IFileSource source, IFileSource target, EntryVm item,
         string targetDirectory, bool move, Action<string?, string?>? reportTool = null,
-        Action<long>? batch = null,
+        Action<long>? batchPerSent = null,
         Action<long>? announceTotal = null)
     {
         var name = item.Data.Name;
@@ -1253,9 +1252,6 @@ public partial class FileManagerControl : UserControl
                 fullPath.Equals(targetPath, StringComparison.OrdinalIgnoreCase))
                 throw new InvalidOperationException("Источник и приёмник совпадают.");
         }
-
-        // Счёт переданных байт для общего бара пакета.
-        Action<long>? batchPerSent = batch;
 
         // Перенос/копия внутри одной удалённой сессии.
         if (source is SessionFileSource ssrc && target is SessionFileSource stgt &&
@@ -1346,8 +1342,7 @@ public partial class FileManagerControl : UserControl
                 var treeTotal = 0L;
                 try
                 {
-                    var sz = SshTerminalSession.SumLocalTreeBytes(fullPath, ct);
-                    treeTotal = sz;
+                    treeTotal = SshTerminalSession.SumLocalTreeBytes(fullPath, ct);
                     if (treeTotal > 0) announceTotal?.Invoke(treeTotal);
                 }
                 catch { }
@@ -1599,7 +1594,7 @@ public partial class FileManagerControl : UserControl
                     progress?.Invoke(cumulative + sent);
                 });
             // Файл скопирован — счёт сдвигается на его размер (в том числе для пустых файлов).
-            if (progress != null) { cumulative += sz; progress?.Invoke(cumulative); }
+            if (progress != null) { cumulative += sz; progress(cumulative); }
         }
         foreach (var sub in Directory.EnumerateDirectories(sourceDir))
             cumulative = CopyLocalTree(sub, Path.Combine(targetDir, Path.GetFileName(sub)), ct, progress, cumulative);
@@ -1629,7 +1624,7 @@ public partial class FileManagerControl : UserControl
             if (progress != null)
             {
                 sent += read;
-                progress?.Invoke(sent);
+                progress(sent);
             }
         }
     }

@@ -668,7 +668,6 @@ namespace TermitMc.Core.Ssh
             string localDirectoryPath, string remoteTargetPath, CancellationToken ct,
             Action<long>? progress = null)
         {
-            long sent = 0;
             try
             {
                 ObjectDisposedException.ThrowIf(_disposed, this);
@@ -692,9 +691,8 @@ namespace TermitMc.Core.Ssh
                 var input = cmd.CreateInputStream();
                 try
                 {
-                    sent = 0;
                     await WriteLocalTreeToTarAsync(
-                            new CountingWriteStream(input, b => { sent = b; progress?.Invoke(b); }),
+                            new CountingWriteStream(input, b => progress?.Invoke(b)),
                             localDirectoryPath, ct)
                         .ConfigureAwait(false);
                 }
@@ -1614,7 +1612,7 @@ namespace TermitMc.Core.Ssh
                     var statSb = new StringBuilder("stat --printf '%n\\t%A\\t%s\\t%Y\\n' --");
                     foreach (var n in entries.Keys.ToList())
                     {
-                        var full = (realDir.Length == 0 ? "" : realDir) + "/" + n;
+                        var full = realDir + "/" + n;
                         statSb.Append(" '").Append(full.Replace("'", "'\\''")).Append('\'');
                     }
                     using (var cmd = _client.CreateCommand(statSb.ToString()))
