@@ -120,10 +120,10 @@ public partial class FilePanelControl : WpfUserControl
 
     public bool IsListFocusWithin => FilesList.IsKeyboardFocusWithin;
 
-    public System.Windows.Controls.ComboBox SourceSelector => SourceBox;
+    public ComboBox SourceSelector => SourceBox;
 
     /// <summary>Общее хранилище избранных папок (задаётся окном менеджера).</summary>
-    public Core.Storage.FavoritesStorage? Favorites { get; set; }
+    public FavoritesStorage? Favorites { get; set; }
 
     /// <summary>
     /// Звёздочка (тогл «текущая папка — в избранном») и «+» справа от
@@ -239,7 +239,7 @@ public partial class FilePanelControl : WpfUserControl
 
     private static T? FindAncestor<T>(DependencyObject? start) where T : DependencyObject
     {
-        for (var d = start; d is not null; d = System.Windows.Media.VisualTreeHelper.GetParent(d))
+        for (var d = start; d is not null; d = VisualTreeHelper.GetParent(d))
             if (d is T t) return t;
         return null;
     }
@@ -263,7 +263,7 @@ public partial class FilePanelControl : WpfUserControl
 
     private void AttachFavRemoveButtons()
     {
-        var host = (PathBox.Template?.FindName("FavPopup", PathBox) as System.Windows.Controls.Primitives.Popup)?.Child;
+        var host = (PathBox.Template?.FindName("FavPopup", PathBox) as Popup)?.Child;
         if (host is null) return;
         foreach (var b in FindDescendants<Button>(host))
         {
@@ -296,11 +296,11 @@ public partial class FilePanelControl : WpfUserControl
 
     private readonly List<Button> _favRemoveButtons = new();
 
-    private static System.Collections.Generic.IEnumerable<T> FindDescendants<T>(DependencyObject root) where T : DependencyObject
+    private static IEnumerable<T> FindDescendants<T>(DependencyObject root) where T : DependencyObject
     {
-        for (int i = 0, n = System.Windows.Media.VisualTreeHelper.GetChildrenCount(root); i < n; i++)
+        for (int i = 0, n = VisualTreeHelper.GetChildrenCount(root); i < n; i++)
         {
-            var child = System.Windows.Media.VisualTreeHelper.GetChild(root, i);
+            var child = VisualTreeHelper.GetChild(root, i);
             if (child is T t) yield return t;
             foreach (var d in FindDescendants<T>(child)) yield return d;
         }
@@ -342,7 +342,7 @@ public partial class FilePanelControl : WpfUserControl
     /// локальный ПК, SFTP-сеансы, переключатели шелл/sudo по серверам.
     /// </summary>
     public async Task SetOptionsAndNavigateAsync(
-        System.Collections.Generic.IEnumerable<IFileSource> options,
+        IEnumerable<IFileSource> options,
         int preferredIndex, string path)
     {
         SourceBox.SelectionChanged -= OnSourceChanged;
@@ -366,7 +366,7 @@ public partial class FilePanelControl : WpfUserControl
     }
 
     /// <summary>Обновить список источников (локальный ПК, SFTP-сеансы), сохраняя выбор.</summary>
-    public void SetOptions(System.Collections.Generic.IEnumerable<IFileSource> options)
+    public void SetOptions(IEnumerable<IFileSource> options)
     {
         SourceBox.SelectionChanged -= OnSourceChanged;
         // The selection is kept by matching Title; if nothing matches, the first source is picked,
@@ -1211,7 +1211,7 @@ public partial class FilePanelControl : WpfUserControl
         {
             if (mi.Tag is string cmd)
             {
-                if (mi.Icon is System.Windows.Controls.TextBlock tb && _menuGlyphKeys.TryGetValue(cmd, out var ck))
+                if (mi.Icon is TextBlock tb && _menuGlyphKeys.TryGetValue(cmd, out var ck))
                     MenuIcons.Recolor(tb, ck);
                 // Динамический заголовок «Убрать/Добавить в избранное» по текущей папке.
                 if (cmd == "favorite") mi.Header = IsCurrentFavorite() ? "Убрать из избранного" : "Добавить в избранное";

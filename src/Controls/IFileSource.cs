@@ -53,7 +53,7 @@ public interface IFileSource
     /// </summary>
     Task<bool> ExistsAsync(string fullPath, CancellationToken ct = default);
     /// <summary>(size bytes, last-write UTC) of a file, or null when unavailable.</summary>
-    Task<(long size, System.DateTime modified)?> GetInfoAsync(string fullPath, CancellationToken ct = default);
+    Task<(long size, DateTime modified)?> GetInfoAsync(string fullPath, CancellationToken ct = default);
     /// <summary>
     /// Both paths belong to this same source; moving across sides is a transfer, not a rename.
     /// </summary>

@@ -192,7 +192,7 @@ public partial class FileManagerControl : UserControl
             // Paste is enabled when either the manager's own buffer or the system clipboard holds
             // files.
             panel.CanPaste = () => (_clipItems is not null && _clipSource is not null) ||
-                                   System.Windows.Clipboard.ContainsFileDropList();
+                                   Clipboard.ContainsFileDropList();
         }
         LeftPanel.SortChanged += () => PanelSortChanged?.Invoke(0, LeftPanel.GetSort().Key, LeftPanel.GetSort().Ascending);
         RightPanel.SortChanged += () => PanelSortChanged?.Invoke(1, RightPanel.GetSort().Key, RightPanel.GetSort().Ascending);
@@ -577,7 +577,7 @@ public partial class FileManagerControl : UserControl
         var verb = move ? "Перенос" : "Копия";
         var targetDir = target.CanonicalPath;
         var total = items.Where(i => !i.IsDirectory).Sum(i => i.Data.Size);
-        if (ThemedMessageBox.Show(System.Windows.Window.GetWindow(this),
+        if (ThemedMessageBox.Show(Window.GetWindow(this),
                 $"{(move ? "Перенести" : "Скопировать")} объектов: {items.Count} ({EntryVm.FormatSize(total)})\n\n" +
                 $"Из: {source.CanonicalPath}\nВ: {target.CanonicalPath}",
                 move ? "Подтверждение переноса" : "Подтверждение копирования", ThemedIcon.Question, ThemedButtons.YesNo)
@@ -880,7 +880,7 @@ public partial class FileManagerControl : UserControl
             var dropList = new System.Collections.Specialized.StringCollection();
             foreach (var p in localPaths)
                 dropList.Add(p);
-            System.Windows.Clipboard.SetFileDropList(dropList);
+            Clipboard.SetFileDropList(dropList);
             _clipSystemPaths = localPaths;
             var verb = cut ? "Вырезано" : "Скопировано";
             SetDone($"{verb} в буфер: {localPaths.Count} (скачано во TEMP).");
@@ -902,17 +902,17 @@ public partial class FileManagerControl : UserControl
             var dropList = new System.Collections.Specialized.StringCollection();
             foreach (var p in paths)
                 dropList.Add(p);
-            System.Windows.Clipboard.SetFileDropList(dropList);
+            Clipboard.SetFileDropList(dropList);
             _clipSystemPaths = paths;
         }
     }
 
     private async Task PasteFromClipboardAsync()
     {
-        if (System.Windows.Clipboard.ContainsFileDropList())
+        if (Clipboard.ContainsFileDropList())
         {
             // Files from other programs take priority over the manager's own buffer.
-            var paths = System.Windows.Clipboard.GetFileDropList().Cast<string>().ToArray();
+            var paths = Clipboard.GetFileDropList().Cast<string>().ToArray();
             // What the manager itself put there pastes through its own buffer below (copy or move).
             if (paths.Length > 0 && !(_clipItems is not null && _clipSystemPaths is not null && paths.SequenceEqual(_clipSystemPaths)))
             {
@@ -934,7 +934,7 @@ public partial class FileManagerControl : UserControl
         var sourceDir = _clipFromDir;
         var verb = _clipCut ? "Перенос" : "Копия";
         var total = items.Where(i => !i.IsDirectory).Sum(i => i.Data.Size);
-        if (ThemedMessageBox.Show(System.Windows.Window.GetWindow(this),
+        if (ThemedMessageBox.Show(Window.GetWindow(this),
                 $"{verb} объектов: {items.Count} ({EntryVm.FormatSize(total)})\n\n" + $"В: {panel.CanonicalPath}",
                 verb, ThemedIcon.Question, ThemedButtons.YesNo) != ThemedResult.Yes)
             return;
@@ -989,11 +989,11 @@ public partial class FileManagerControl : UserControl
         var items = new List<EntryVm>();
         foreach (var p in paths)
         {
-            var name = System.IO.Path.GetFileName(p);
+            var name = Path.GetFileName(p);
             // The root of a drive such as C:\ has no file name, so the whole path is used as the
             // name.
             if (string.IsNullOrEmpty(name)) name = p;
-            bool isDir = System.IO.Directory.Exists(p);
+            bool isDir = Directory.Exists(p);
             long size = 0;
             DateTime modified = default;
             string perms;
@@ -1001,7 +1001,7 @@ public partial class FileManagerControl : UserControl
             {
                 if (isDir)
                 {
-                    var di = new System.IO.DirectoryInfo(p);
+                    var di = new DirectoryInfo(p);
                     modified = di.LastWriteTime;
                     var attr = di.Attributes;
                     perms = "d" + ((attr & FileAttributes.Hidden) != 0 ? "h" : "-")
@@ -1010,7 +1010,7 @@ public partial class FileManagerControl : UserControl
                 }
                 else
                 {
-                    var fi = new System.IO.FileInfo(p);
+                    var fi = new FileInfo(p);
                     size = fi.Length;
                     modified = fi.LastWriteTime;
                     var attr = fi.Attributes;
@@ -1025,7 +1025,7 @@ public partial class FileManagerControl : UserControl
 
         // The source root comes from the first path. All dropped paths are treated as if they
         // share that root.
-        var root = System.IO.Path.GetPathRoot(paths[0]) ?? paths[0];
+        var root = Path.GetPathRoot(paths[0]) ?? paths[0];
         var localSource = new LocalFileSource(root, root);
         await ExecuteTransferAsync(localSource, target, items, targetPanel.CanonicalPath, false, null, "Загрузка");
     }
@@ -1110,7 +1110,7 @@ public partial class FileManagerControl : UserControl
         catch (Exception ex)
         {
             EndOperation();
-            ThemedMessageBox.Show(System.Windows.Window.GetWindow(this), "Не удалось скачать:\n" + ex.Message,
+            ThemedMessageBox.Show(Window.GetWindow(this), "Не удалось скачать:\n" + ex.Message,
                 "Открытие", ThemedIcon.Warning, ThemedButtons.Ok);
             TryDeletePath(tempDir);
             return;
@@ -1844,7 +1844,7 @@ public partial class FileManagerControl : UserControl
         catch (Exception ex)
         {
             EndOperation();
-            ThemedMessageBox.Show(System.Windows.Window.GetWindow(this), "Не удалось скачать:\n" + ex.Message,
+            ThemedMessageBox.Show(Window.GetWindow(this), "Не удалось скачать:\n" + ex.Message,
                 "Просмотр", ThemedIcon.Warning, ThemedButtons.Ok);
             TryDeletePath(tempDir);
             return;
@@ -1998,7 +1998,7 @@ public partial class FileManagerControl : UserControl
                 catch (Exception ex)
                 {
                     EndOperation();
-                    ThemedMessageBox.Show(System.Windows.Window.GetWindow(this),
+                    ThemedMessageBox.Show(Window.GetWindow(this),
                         "Не удалось залить:\n" + ex.Message, "Правка", ThemedIcon.Warning, ThemedButtons.Ok);
                 }
             }
@@ -2082,7 +2082,7 @@ public partial class FileManagerControl : UserControl
         var message = $"Удалить объектов: {items.Count}" +
                       (dirCount > 0 ? $" (из них папок: {dirCount}, рекурсивно!)" : "") +
                       "\n\nИсточник: " + panel.CanonicalPath;
-        if (ThemedMessageBox.Show(System.Windows.Window.GetWindow(this), message, "Подтверждение удаления",
+        if (ThemedMessageBox.Show(Window.GetWindow(this), message, "Подтверждение удаления",
                 ThemedIcon.Warning, ThemedButtons.YesNo) != ThemedResult.Yes)
             return;
 

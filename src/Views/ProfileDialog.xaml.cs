@@ -247,7 +247,7 @@ public partial class ProfileDialog : Window
         var info = SshKeyFile.Inspect(path);
         if (!info.IsSupported)
         {
-            KeyFileHint.Text = $"Не похоже на ключ: {System.IO.Path.GetFileName(path)}. Выберите файл приватного ключа (PuTTY .ppk, OpenSSH или PEM).";
+            KeyFileHint.Text = $"Не похоже на ключ: {Path.GetFileName(path)}. Выберите файл приватного ключа (PuTTY .ppk, OpenSSH или PEM).";
             KeyFileHint.Visibility = Visibility.Visible;
             return;
         }
@@ -279,11 +279,11 @@ public partial class ProfileDialog : Window
     /// </summary>
     private string MaybeImportKey(string selected)
     {
-        var sshDir = System.IO.Path.Combine(
+        var sshDir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh");
 
         // уже лежит в ~/.ssh — не трогаем
-        if (System.IO.Path.GetDirectoryName(selected)?.Equals(sshDir, StringComparison.OrdinalIgnoreCase) == true)
+        if (Path.GetDirectoryName(selected)?.Equals(sshDir, StringComparison.OrdinalIgnoreCase) == true)
             return selected;
 
         Directory.CreateDirectory(sshDir);
@@ -292,8 +292,8 @@ public partial class ProfileDialog : Window
         var identity = HostBox.Text.Trim();
         // Host "user@srv:22" maps to a file name with invalid characters replaced by '_', for
         // example "user@srv_22" on Windows.
-        var baseName = SanitizeFileName(identity.Length > 0 ? identity : System.IO.Path.GetFileName(selected));
-        var candidate = System.IO.Path.Combine(sshDir, baseName);
+        var baseName = SanitizeFileName(identity.Length > 0 ? identity : Path.GetFileName(selected));
+        var candidate = Path.Combine(sshDir, baseName);
         // A key already there under that name stays: the copy takes the next free name.
         if (File.Exists(candidate))
             candidate = FindNextKeyPath(sshDir, baseName);
@@ -301,7 +301,7 @@ public partial class ProfileDialog : Window
         var result = ThemedMessageBox.Show(this,
             $"Файл ключа лежит вне папки {sshDir} и может потеряться " +
             $"(например, при очистке временных файлов).\n\n" +
-            $"Скопировать его в {sshDir} как:\n  {System.IO.Path.GetFileName(candidate)}\n" +
+            $"Скопировать его в {sshDir} как:\n  {Path.GetFileName(candidate)}\n" +
             $"и использовать копию?",
             "Импорт ключа", ThemedIcon.Question, ThemedButtons.YesNo);
         if (result != ThemedResult.Yes)
@@ -322,7 +322,7 @@ public partial class ProfileDialog : Window
 
     private static string SanitizeFileName(string name)
     {
-        var invalid = System.IO.Path.GetInvalidFileNameChars();
+        var invalid = Path.GetInvalidFileNameChars();
         var sb = new System.Text.StringBuilder();
         foreach (var ch in name)
             sb.Append(invalid.Contains(ch) ? '_' : ch);
@@ -337,10 +337,10 @@ public partial class ProfileDialog : Window
     /// </summary>
     private void OnGenerateKeyClick(object sender, RoutedEventArgs e)
     {
-        var dir = System.IO.Path.Combine(
+        var dir = Path.Combine(
             Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), ".ssh");
         Directory.CreateDirectory(dir);
-        var path = System.IO.Path.Combine(dir, "id_ed25519");
+        var path = Path.Combine(dir, "id_ed25519");
 
         if (File.Exists(path))
         {
@@ -414,12 +414,12 @@ public partial class ProfileDialog : Window
     {
         for (var i = 1; i < 100; i++)
         {
-            var candidate = System.IO.Path.Combine(dir, $"{baseName}_{i}");
+            var candidate = Path.Combine(dir, $"{baseName}_{i}");
             if (!File.Exists(candidate))
                 return candidate;
         }
         // Once _1 through _99 are all taken, the current tick count makes the name unique.
-        return System.IO.Path.Combine(dir, $"{baseName}_{DateTime.Now.Ticks}");
+        return Path.Combine(dir, $"{baseName}_{DateTime.Now.Ticks}");
     }
 
     private async void OnInstallKeyToServerClick(object sender, RoutedEventArgs e)
@@ -471,7 +471,7 @@ public partial class ProfileDialog : Window
             InstallKeyToServerButton.IsEnabled = false;
             InstallKeyToServerButton.Opacity = 0.3;
             // Чтобы новый статус успел отрисоваться до блокирующей TCP-операции.
-            await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => { });
+            await Application.Current.Dispatcher.InvokeAsync(() => { });
 
             var error = await SshKeyInstaller.InstallWithPasswordAsync(host, port, userName, password, pubPath);
             if (error.Length > 0)
@@ -552,7 +552,7 @@ public partial class ProfileDialog : Window
         TestConnectionButton.Opacity = 0.5;
         // Same yield as in the key install: the "Проверяю…" label appears before the connection
         // attempt begins.
-        await System.Windows.Application.Current.Dispatcher.InvokeAsync(() => { });
+        await Application.Current.Dispatcher.InvokeAsync(() => { });
 
         string? failure = null;
         try
@@ -560,7 +560,7 @@ public partial class ProfileDialog : Window
             // Connect and Disconnect run on a pool thread so the window keeps repainting during
             // DNS, TCP and the handshake; the field values were copied into locals beforehand
             // because controls can't be read off the UI thread.
-            await System.Threading.Tasks.Task.Run(() =>
+            await Task.Run(() =>
             {
                 using var client = new Renci.SshNet.SshClient(
                     SshAuth.BuildConnectionInfo(host, port, userName,
@@ -606,7 +606,7 @@ public partial class ProfileDialog : Window
     }
 
     // ── PreviewTextInput режет нецифровой ввод в PortBox до попадания символа в текст.
-    private void OnPortPreviewTextInput(object sender, System.Windows.Input.TextCompositionEventArgs e)
+    private void OnPortPreviewTextInput(object sender, TextCompositionEventArgs e)
     {
         // Only typed text is filtered; pasted text can still put non-digits in, so Save and Test
         // still parse and check the range 1..65535.

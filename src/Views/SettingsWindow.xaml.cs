@@ -297,7 +297,7 @@ public partial class SettingsWindow : Window
     /// <summary>Выбрать папку скачивания для файлов.</summary>
     private void OnBrowseClick(object sender, RoutedEventArgs e)
     {
-        var dialog = new Microsoft.Win32.OpenFolderDialog { Title = "Папка для скачанных файлов" };
+        var dialog = new OpenFolderDialog { Title = "Папка для скачанных файлов" };
         if (Directory.Exists(DownloadDirBox.Text)) dialog.InitialDirectory = DownloadDirBox.Text;
         if (dialog.ShowDialog(this) == true) { DownloadDirBox.Text = dialog.FolderName; FixedFolderRadio.IsChecked = true; }
     }
@@ -361,12 +361,12 @@ public partial class SettingsWindow : Window
             // Переносим файлы в новую папку
             if (Owner is MainWindow mwStore)
             {
-                var oldDir = Core.Storage.StoragePathResolver.GetStorageDir(s.StoreSettingsInAppFolder);
-                var newDir = Core.Storage.StoragePathResolver.GetStorageDir(newStore);
+                var oldDir = StoragePathResolver.GetStorageDir(s.StoreSettingsInAppFolder);
+                var newDir = StoragePathResolver.GetStorageDir(newStore);
                 var toMove = new[] { "settings.json", "profiles.json", "snippets.json", "favorites.json" };
                 var present = toMove.Where(f => File.Exists(Path.Combine(oldDir, f))).ToList();
                 foreach (var f in present)
-                    Core.Storage.StoragePathResolver.MigrateFile(Path.Combine(oldDir, f), Path.Combine(newDir, f));
+                    StoragePathResolver.MigrateFile(Path.Combine(oldDir, f), Path.Combine(newDir, f));
 
                 // A file still present in the old folder counts as a failed move. Then the files
                 // that did move go back and everything stays in the old folder, as the warning says.
@@ -374,7 +374,7 @@ public partial class SettingsWindow : Window
                 if (leftover)
                 {
                     foreach (var f in present.Where(f => !File.Exists(Path.Combine(oldDir, f))))
-                        Core.Storage.StoragePathResolver.MigrateFile(Path.Combine(newDir, f), Path.Combine(oldDir, f));
+                        StoragePathResolver.MigrateFile(Path.Combine(newDir, f), Path.Combine(oldDir, f));
                     ThemedMessageBox.Show(this, "Не удалось перенести файлы в новое место.\nНастройки хранятся в прежней папке.", "Перенос", ThemedIcon.Warning);
                     newStore = s.StoreSettingsInAppFolder;
                 }
@@ -437,7 +437,7 @@ public partial class SettingsWindow : Window
         };
         if (dialog.ShowDialog(this) != true) return;
 
-        var protector = new Core.Security.DpapiPasswordProtector();
+        var protector = new DpapiPasswordProtector();
         var storage = (Owner as MainWindow)?.ProfileStorage ?? new ProfileStorage(protector);
         var profiles = new List<SshProfile>();
         // The profiles are prepared according to the chosen password method before serialization;
@@ -509,7 +509,7 @@ public partial class SettingsWindow : Window
             var data = JsonSerializer.Deserialize<ExportData>(json);
             if (data is null) { ThemedMessageBox.Show(this, "Файл пуст или повреждён.", "Импорт", ThemedIcon.Warning); return; }
 
-            var protector = new Core.Security.DpapiPasswordProtector();
+            var protector = new DpapiPasswordProtector();
             var storage = (Owner as MainWindow)?.ProfileStorage ?? new ProfileStorage(protector);
             var existingProfiles = storage.Load();
             var existingIds = existingProfiles.Select(p => p.Id).ToHashSet();
@@ -517,10 +517,10 @@ public partial class SettingsWindow : Window
             // An unknown or missing method falls back to plain text, the same as Plain.
             var encryptionProtector = data.EncryptPasswordAlgorithm switch
             {
-                PasswordEncryptionMethod.Aes => (Core.Security.IPasswordProtector)new Core.Security.AppAesProtector(),
-                PasswordEncryptionMethod.Dpapi => new Core.Security.DpapiPasswordProtector(),
-                PasswordEncryptionMethod.Plain => new Core.Security.PlainPasswordProtector(),
-                _ => new Core.Security.PlainPasswordProtector()
+                PasswordEncryptionMethod.Aes => (IPasswordProtector)new AppAesProtector(),
+                PasswordEncryptionMethod.Dpapi => new DpapiPasswordProtector(),
+                PasswordEncryptionMethod.Plain => new PlainPasswordProtector(),
+                _ => new PlainPasswordProtector()
             };
 
             foreach (var profile in data.Profiles ?? new List<SshProfile>())

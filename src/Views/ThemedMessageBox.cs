@@ -38,7 +38,7 @@ public static class ThemedMessageBox
     {
         // Re-runs the call on the UI thread and blocks until it returns. Without an Application,
         // it continues on the calling thread.
-        var dispatcher = System.Windows.Application.Current?.Dispatcher;
+        var dispatcher = Application.Current?.Dispatcher;
         if (dispatcher is not null && !dispatcher.CheckAccess())
         {
             return dispatcher.Invoke(() => Show(

@@ -226,7 +226,7 @@ public static class CrashReport
         report = "";
         try
         {
-            if (!File.Exists(PendingPath) || new FileInfo(PendingPath).LastWriteTime < System.DateTime.Now.AddDays(-14))
+            if (!File.Exists(PendingPath) || new FileInfo(PendingPath).LastWriteTime < DateTime.Now.AddDays(-14))
             {
                 return false;
             }

@@ -5,7 +5,7 @@ namespace TermitMc.Core.Security;
 /// <summary>
 /// Stored as the member name, so renaming a member breaks saved settings that use the old name.
 /// </summary>
-[JsonConverter(typeof(System.Text.Json.Serialization.JsonStringEnumConverter))]
+[JsonConverter(typeof(JsonStringEnumConverter))]
 public enum PasswordEncryptionMethod
 {
     Aes,

@@ -11,7 +11,7 @@ namespace TermitMc.Core.Ssh;
 /// </summary>
 public static class SshAuth
 {
-    public static Renci.SshNet.ConnectionInfo BuildConnectionInfo(
+    public static ConnectionInfo BuildConnectionInfo(
         string host, int port, string userName,
         string authMode, string? password, string? keyPath, string? keyPassphrase) =>
         new(host, port, userName, BuildMethods(authMode, userName, password, keyPath, keyPassphrase));
