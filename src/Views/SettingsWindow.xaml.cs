@@ -92,7 +92,7 @@ public partial class SettingsWindow : Window
 
         // The default entry's tag is a fallback font list, not a single family, so it is matched
         // and stored as that whole string.
-        FontCombo.Items.Add(new ComboBoxItem { Content = "(По умолчанию)", Tag = "Cascadia Mono, Consolas, 'Courier New', monospace", Foreground = (Brush)FindResource("FgMain") });
+        FontCombo.Items.Add(new ComboBoxItem { Content = "(По умолчанию)", Tag = Controls.TerminalControl.DefaultFontFamily, Foreground = (Brush)FindResource("FgMain") });
         var monoFonts = new List<string>();
         foreach (var family in Fonts.SystemFontFamilies)
         {
