@@ -9,12 +9,11 @@ using TermitMc.Core;
 using TermitMc.Core.Models;
 using TermitMc.Core.Ssh;
 using TermitMc.Core.Storage;
-using WpfUserControl = System.Windows.Controls.UserControl;
 
 namespace TermitMc.Controls;
 
 /// <summary>Панель двухпанельного файлменеджера (Far-подобная).</summary>
-public partial class FilePanelControl : WpfUserControl
+public partial class FilePanelControl : UserControl
 {
     private List<EntryVm> _entries = new();
     private string _sortKey = "Name";

@@ -127,7 +127,7 @@ namespace TermitMc.Core.Ssh
             // sudo is tried only when root is requested and the login user is not already root.
             if (_runAsRootRequested && !userName.Equals("root", StringComparison.OrdinalIgnoreCase))
             {
-                ScheduleSudoElevationAsync();
+                ScheduleSudoElevation();
             }
             else
             {
@@ -199,7 +199,7 @@ namespace TermitMc.Core.Ssh
             SftpAvailable = false;
             return new ShellTransport(_client);
         }
-        private void ScheduleSudoElevationAsync()
+        private void ScheduleSudoElevation()
         {
             // The whole elevation runs in the background, so that a refusal reported below reaches
             // the ErrorOccurred subscribers, who attach only after the constructor returns.
