@@ -236,7 +236,7 @@ public partial class SettingsWindow : Window
         DirSizesSelectedRadio.IsChecked = s.FileManagerDirSizesMode == "selected";
         DirSizesOffRadio.IsChecked = s.FileManagerDirSizesMode != "selected";
         DoubleClickOpenCheck.IsChecked = s.FileManagerDoubleClickOpen;
-        FastDeleteCheck.IsChecked = s.FileManagerFastRemoteOps;
+        FastRemoteOpsCheck.IsChecked = s.FileManagerFastRemoteOps;
         TarUploadCheck.IsChecked = s.FileManagerTarUpload;
         OpTimeCheck.IsChecked = s.ShowOperationTime;
         ClipboardExportCheck.IsChecked = s.AllowClipboardExport;
@@ -335,7 +335,7 @@ public partial class SettingsWindow : Window
         s.DownloadDirectory = DownloadDirBox.Text.Trim();
         s.FileHotkeyScheme = FileKeyAltRadio.IsChecked == true ? "alt" : FileKeyCtrlRadio.IsChecked == true ? "ctrl" : "ctrl-shift";
         s.FileManagerDoubleClickOpen = DoubleClickOpenCheck.IsChecked == true;
-        s.FileManagerFastRemoteOps = FastDeleteCheck.IsChecked == true;
+        s.FileManagerFastRemoteOps = FastRemoteOpsCheck.IsChecked == true;
         // The static session flags are updated together with the settings so that the change takes
         // effect for sessions right away, without waiting for a reload.
         Core.Ssh.SshTerminalSession.GlobalPreferShellOps = s.FileManagerFastRemoteOps;
